@@ -1,0 +1,8 @@
+namespace Plugin.Toast.Abstractions
+{
+    public enum ToastLength
+    {
+        Short,
+        Long,
+    }
+}
