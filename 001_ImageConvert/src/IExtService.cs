@@ -5,11 +5,11 @@ using System.Collections.ObjectModel;
 
 namespace ImageConvert
 {
-    public class IExtService
+    public class IExtService : IIExtService
     {
         public Action<string> PayCallback;
 
-        public virtual async Task<MediaFile> ImageFromAlbum(bool bOrg)
+        public virtual async Task<MediaFile> ImageFromAlbum(bool bOrg = false)
         {
             var tcs = new TaskCompletionSource<MediaFile>();
             tcs?.TrySetResult(new MediaFile());

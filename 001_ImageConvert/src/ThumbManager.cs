@@ -122,7 +122,7 @@ namespace ImageConvert
         }
 
         //某些格式需要转换为png
-        public static string PreviewForImage(string filePath,bool bConvert = true)
+        public static string PreviewForImage(string filePath,bool reload = true)
         {
             string ext = System.IO.Path.GetExtension(filePath).ToUpper().Replace(".", "");
             List<string> supportList = new List<string>() { "JPG", "JPEG", "PNG", "GIF" };
@@ -139,7 +139,7 @@ namespace ImageConvert
             
             string outFilePath = PathManager.PreviewPathFile(md5(PathManager.RelativePath(filePath).ToLower()) + ".png");
 
-            if (!File.Exists(outFilePath) & bConvert)
+            if (!File.Exists(outFilePath) & reload)
             {
                 if(filePath.ToLower().EndsWith(".svg"))
                 {

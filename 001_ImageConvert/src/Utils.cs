@@ -8,7 +8,7 @@ namespace ImageConvert
 {
     public static class Utils
     {
-        public static ProgressPage ShowLoading(string loadingText,bool bProgress)
+        public static ProgressPage ShowLoading(string loadingText,bool bProgress = false)
         {           
             if (PopupNavigation.Instance.PopupStack.Count > 0)
             {

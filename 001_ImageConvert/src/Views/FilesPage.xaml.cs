@@ -1,5 +1,4 @@
 using ImageConvert.ViewModels;
-using ImageConvert.VMCore;
 using Sharpnado.Tabs;
 using System;
 using System.Collections.Generic;
