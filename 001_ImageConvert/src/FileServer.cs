@@ -87,7 +87,7 @@ namespace ImageConvert
               {
                   using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
                   {
-                      socket.Connect("8.8.8.8", 65530);
+                      socket.Connect(UserDefault.Shared().ObjectForKey("probeIp", "8.8.8.8"), 65530);
                       IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                       ipAddr = endPoint.Address.ToString();
                       return ipAddr;
