@@ -360,8 +360,8 @@ namespace imageconvert
 
 			Image img;
 			string dir = btnTargetDir.Text;
-			// Drops a trailing backslash, as on a drive root, so the join below adds exactly one.
-			if(dir[dir.Length - 1] == '\\')
+			// Drops a trailing separator, as on a drive root, so the join below adds exactly one.
+			if(dir[dir.Length - 1] == System.IO.Path.DirectorySeparatorChar)
 				dir = dir.Substring(0, dir.Length - 1);
 
 			string fn = "";
@@ -373,8 +373,8 @@ namespace imageconvert
 				progbar.Value = i;
 				img = Image.FromFile(dFiles[i].ToString());
 				// For example, "photo.jpg" converted to PNG in folder "D:\out" is saved as
-				// "D:\out\photo.PNG".
-				fn = dir + "\\" + System.IO.Path.GetFileNameWithoutExtension(lstImages.Items[i].ToString()) + "." + lstFormats.Items[lstFormats.SelectedIndex].ToString();
+				// "D:\out\photo.PNG" (in "/home/out" as "/home/out/photo.PNG" on Linux).
+				fn = dir + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileNameWithoutExtension(lstImages.Items[i].ToString()) + "." + lstFormats.Items[lstFormats.SelectedIndex].ToString();
 				// These cases must match the combo box items in lower case. An item with no case
 				// here saves nothing.
 				switch (lstFormats.Items[lstFormats.SelectedIndex].ToString().ToLower())
