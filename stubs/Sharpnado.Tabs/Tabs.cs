@@ -1,5 +1,5 @@
 // Stand-in for the Sharpnado.Tabs package (not served): a row of tab items; tapping an item selects it,
-// and a change of SelectedIndex raises SelectedTabIndexChanged with SelectedPositionChangedEventArgs.
+// and a change of SelectedIndex raises SelectedTabIndexChanged with Xamarin.Forms' SelectedPositionChangedEventArgs.
 using System;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
@@ -10,11 +10,6 @@ namespace Sharpnado.Tabs
     {
         Fixed,
         Scrollable
-    }
-
-    public class SelectedPositionChangedEventArgs : EventArgs
-    {
-        public int SelectedPosition { get; set; }
     }
 
     public class TabHostView : ContentView
@@ -73,7 +68,7 @@ namespace Sharpnado.Tabs
             {
                 Tabs[i].IsSelected = i == index;
             }
-            SelectedTabIndexChanged?.Invoke(this, new SelectedPositionChangedEventArgs { SelectedPosition = index });
+            SelectedTabIndexChanged?.Invoke(this, new SelectedPositionChangedEventArgs(index));
         }
     }
 

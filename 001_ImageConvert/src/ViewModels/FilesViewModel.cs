@@ -386,7 +386,7 @@ namespace ImageConvert.ViewModels
 
         private async void OnNewFolder()
         {
-            string result = await Shell.Current.CurrentPage.DisplayPromptAsync("输入新建文件夹名称");
+            string result = await Shell.Current.CurrentPage.DisplayPromptAsync("输入新建文件夹名称", null);
             if (result == null || result == "")
             {
                 return;
