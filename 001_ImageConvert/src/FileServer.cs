@@ -36,12 +36,12 @@ namespace ImageConvert
                 server = null;
                 return true;
             }
-            FileItemAddedDelegate = null;
             return false;
         }
         public static async void StartServer(string rootPath)
         {
             FileServer.rootPath = rootPath;
+            curPath = rootPath;
             if (server != null)
             {
                 server.Stop();

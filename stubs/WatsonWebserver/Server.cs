@@ -223,7 +223,7 @@ namespace WatsonWebserver
 
         private async Task SendContent(HttpContext ctx)
         {
-            string baseDir = Path.GetFullPath(Routes.Content.BaseDirectory ?? ".");
+            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(Routes.Content.BaseDirectory) ? "." : Routes.Content.BaseDirectory);
             string file = Path.GetFullPath(Path.Combine(baseDir, Uri.UnescapeDataString(ctx.Request.Url.RawWithoutQuery).TrimStart('/')));
             if (!file.StartsWith(baseDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) || !File.Exists(file))
             {
