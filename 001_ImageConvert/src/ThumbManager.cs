@@ -167,7 +167,7 @@ namespace ImageConvert
  ,"DDS","ICO","HDR","PIC","CUT","EXR","G3","IFF","LBM","J2K"
  ,"J2C","JNG","JP2","JIF","JPE","JXR","WDP","HDP","KOA"
  ,"MNG","PBM","PCD","PCX","PFM","PGM","PCT","PICT","PPM"
- ,"RAS","SGI","TARGA","WBPM","XBM","XPM","SVG"
+ ,"RAS","SGI","TARGA","WBMP","XBM","XPM","SVG"
             };
         }
 
@@ -178,7 +178,7 @@ namespace ImageConvert
             {
                 "JPG","PNG","BMP","JPEG","TGA","WEBP","TIF","TIFF"
  ,"ICO","HDR","EXR","J2K","J2C","JNG","JP2","JIF","JPE"
- ,"PBM","PFM","PGM","PPM","TARGA","WBPM","XPM","GIF"
+ ,"PBM","PFM","PGM","PPM","TARGA","WBMP","XPM","GIF"
             };
         }
 

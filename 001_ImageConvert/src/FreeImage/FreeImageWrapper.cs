@@ -35,6 +35,8 @@ namespace FreeImage
         [DllImport(Lib)] static extern IntPtr FreeImage_ConvertTo32Bits(IntPtr dib);
         [DllImport(Lib)] static extern IntPtr FreeImage_ToneMapping(IntPtr dib, int tmo, double first, double second);
         [DllImport(Lib)] static extern IntPtr FreeImage_ColorQuantize(IntPtr dib, int quantize);
+        [DllImport(Lib)] static extern IntPtr FreeImage_ConvertToRGBF(IntPtr dib);
+        [DllImport(Lib)] static extern IntPtr FreeImage_Threshold(IntPtr dib, byte t);
         [DllImport(Lib)] static extern IntPtr FreeImage_Rescale(IntPtr dib, int width, int height, int filter);
         [DllImport(Lib)] static extern IntPtr FreeImage_MakeThumbnail(IntPtr dib, int maxPixelSize, bool convert);
         [DllImport(Lib)] static extern IntPtr FreeImage_OpenMultiBitmap(int fif, string filename, bool createNew, bool readOnly, bool keepCacheInMemory, int flags);
@@ -214,6 +216,15 @@ namespace FreeImage
             if (FreeImage_FIFSupportsExportBPP(fif, 32))
             {
                 return Swap(dib, FreeImage_ConvertTo32Bits(dib));
+            }
+            //HDR/EXR/PFM 只写浮点 RGB，WBMP 只写 1 位
+            if (FreeImage_FIFSupportsExportType(fif, FIT_RGBF))
+            {
+                return Swap(dib, FreeImage_ConvertToRGBF(dib));
+            }
+            if (!FreeImage_FIFSupportsExportBPP(fif, 8))
+            {
+                return Swap(dib, FreeImage_Threshold(dib, 128));
             }
             dib = Swap(dib, FreeImage_ConvertTo24Bits(dib));
             return Swap(dib, FreeImage_ColorQuantize(dib, FIQ_WUQUANT));

@@ -234,7 +234,7 @@ namespace ImageConvert.ViewModels
                                 if (file.Path.ToLower().EndsWith(".svg"))
                                 {
                                     var finalPath = PathManager.SavePathFile(Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
-                                    if (imgType.TypeName.ToLower() == "gif")
+                                    if (imgType.TypeName.ToLower() == "gif" && files.Length > 2)
                                     {
                                         finalPath = PathManager.TempPathFile(Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
                                     }
@@ -271,7 +271,7 @@ namespace ImageConvert.ViewModels
                                 else
                                 {
                                     var finalPath = PathManager.SavePathFile(Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
-                                    if (imgType.TypeName.ToLower() == "gif")
+                                    if (imgType.TypeName.ToLower() == "gif" && files.Length > 2)
                                     {
                                         finalPath = PathManager.TempPathFile(Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
                                     }
