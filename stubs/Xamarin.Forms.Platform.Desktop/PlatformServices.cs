@@ -81,7 +81,7 @@ namespace Xamarin.Forms.Platform.Desktop
 
         public IIsolatedStorageFile GetUserStoreForApplication()
         {
-            throw new NotSupportedException();
+            return new UserStore();
         }
 
         public void OpenUriAction(Uri uri)
@@ -142,6 +142,43 @@ namespace Xamarin.Forms.Platform.Desktop
         public IResourceDictionary GetSystemResources()
         {
             return new ResourceDictionary();
+        }
+    }
+
+    // the app's isolated storage (UriImageSource keeps its image cache there)
+    class UserStore : IIsolatedStorageFile
+    {
+        readonly System.IO.IsolatedStorage.IsolatedStorageFile store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
+
+        public Task CreateDirectoryAsync(string path)
+        {
+            store.CreateDirectory(path);
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetDirectoryExistsAsync(string path)
+        {
+            return Task.FromResult(store.DirectoryExists(path));
+        }
+
+        public Task<bool> GetFileExistsAsync(string path)
+        {
+            return Task.FromResult(store.FileExists(path));
+        }
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path)
+        {
+            return Task.FromResult(store.GetLastWriteTime(path));
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+        {
+            return Task.FromResult<Stream>(store.OpenFile(path, mode, access));
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            return Task.FromResult<Stream>(store.OpenFile(path, mode, access, share));
         }
     }
 }
