@@ -141,7 +141,7 @@ namespace AppTests
         [Fact]
         public void VipEndsAndTheRefreshShowsIt()
         {
-            string end = DateTime.Now.AddSeconds(8).ToString("yyyy-MM-dd HH:mm:ss");
+            string end = DateTime.Now.AddSeconds(15).ToString("yyyy-MM-dd HH:mm:ss");
             string url = Ui.StartServer("{\"Accounts\": {\"20001\": {\"UserId\": \"20001\", \"OutTime\": \"" + end + "\"}}, \"Devices\": {\"dev-vip\": \"20001\"}}", new List<string>());
             using var host = new AppHost(Ui.Home(new JObject { ["mainUrl"] = url }));
             TestExt.Register("dev-vip");
