@@ -28,7 +28,6 @@ namespace AppTests
         static readonly TextWriter ConsoleOut = Console.Out;
         // this test run's folder: the server's data and each run's HOME, removed when the tests end
         static readonly string root = Directory.CreateTempSubdirectory("AppTests").FullName;
-        static Process server;
         static int runs;
 
         static readonly List<string> serverLog = new List<string>();
@@ -112,37 +111,43 @@ namespace AppTests
 
         static void StartServer()
         {
-            if (server != null)
+            if (ServerUrl == null)
             {
-                return;
+                ServerUrl = StartServer(Path.Combine(root, "server"), serverLog);
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(root, true);
             }
+        }
+
+        // a server stand-in on a free 127.0.0.1 port with its state in dataDir, its printed lines going to log;
+        // returns the address that the "mainUrl" setting takes; the server is stopped when the tests end
+        public static string StartServer(string dataDir, List<string> log)
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             string dll = typeof(AppHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ServerDll").Value;
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var arg in new[] { dll, "--urls", "http://127.0.0.1:" + port, "--data", Path.Combine(root, "server") })
+            foreach (var arg in new[] { dll, "--urls", "http://127.0.0.1:" + port, "--data", dataDir })
             {
                 psi.ArgumentList.Add(arg);
             }
-            server = Process.Start(psi);
-            server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (serverLog) serverLog.Add(e.Data); };
-            server.BeginOutputReadLine();
+            var proc = Process.Start(psi);
+            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            proc.BeginOutputReadLine();
             AppDomain.CurrentDomain.ProcessExit += (s, e) =>
             {
-                server.Kill();
-                server.WaitForExit();
-                Directory.Delete(root, true);
+                proc.Kill();
+                proc.WaitForExit();
             };
-            ServerUrl = "http://127.0.0.1:" + port + "/Imageconvert/";
+            string url = "http://127.0.0.1:" + port + "/Imageconvert/";
             using var http = new HttpClient();
             for (int i = 0; ; i++)
             {
                 try
                 {
-                    http.GetStringAsync(ServerUrl + "Index/appCfg").Wait();
-                    return;
+                    http.GetStringAsync(url + "Index/appCfg").Wait();
+                    return url;
                 }
                 catch (Exception) when (i < 100)
                 {

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using ImageConvert;
 using ImageConvert.ViewModels;
@@ -70,28 +64,9 @@ namespace AppTests
         {
             string dir = Directory.CreateTempSubdirectory("AppTestsServer").FullName;
             File.WriteAllText(Path.Combine(dir, "state.json"), state);
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            string dll = typeof(AppHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ServerDll").Value;
-            var server = Process.Start(new ProcessStartInfo("dotnet", new[] { dll, "--urls", url, "--data", dir }) { RedirectStandardOutput = true });
-            server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
-            server.BeginOutputReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { server.Kill(); server.WaitForExit(); Directory.Delete(dir, true); };
-            using var http = new HttpClient();
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    http.GetStringAsync(url + "/Imageconvert/Index/appCfg").Wait();
-                    return url + "/Imageconvert/";
-                }
-                catch (Exception) when (i < 100)
-                {
-                    Thread.Sleep(200);
-                }
-            }
+            string url = AppHost.StartServer(dir, log);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(dir, true);
+            return url;
         }
 
         // a HOME whose plain JSON settings file holds these settings
