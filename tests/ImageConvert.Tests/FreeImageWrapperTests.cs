@@ -51,6 +51,27 @@ namespace ImageConvert.Tests
             AssertImage(Path.Combine(dir, "photo.gif"), SKEncodedImageFormat.Gif, 64, 48, SKColors.Red);
         }
 
+        //ICO 只收 256 以内的正方形；PBM/PGM 的种类取决于位深
+        [Fact]
+        public void ConvertImage_FitsIcoAndNetpbmKinds()
+        {
+            string png = Make("wide.png", 120, 80, SKColors.Red, SKEncodedImageFormat.Png);
+            Assert.Equal(0, FreeImageWrapper.ConvertImage(png, Path.Combine(dir, "wide.ico")));
+            using (var ico = SKBitmap.Decode(Path.Combine(dir, "wide.ico")))
+            {
+                Assert.Equal(new SKSizeI(120, 120), ico.Info.Size);
+                Assert.Equal(0, ico.GetPixel(1, 1).Alpha);
+                Assert.Equal(SKColors.Red, ico.GetPixel(60, 60));
+            }
+            foreach (var (ext, magic) in new[] { ("pbm", "P4"), ("pgm", "P5") })
+            {
+                Assert.Equal(0, FreeImageWrapper.ConvertImage(png, Path.Combine(dir, "wide." + ext)));
+                Assert.Equal(magic, Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(dir, "wide." + ext)), 0, 2));
+            }
+            //PBM 的 1 是黑：红色低于阈值
+            Assert.Equal(0xFF, File.ReadAllBytes(Path.Combine(dir, "wide.pbm"))[^1]);
+        }
+
         [Fact]
         public void GenerateThumb_FitsTheSize()
         {

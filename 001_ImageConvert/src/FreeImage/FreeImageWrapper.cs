@@ -9,7 +9,7 @@ namespace FreeImage
     public static class FreeImageWrapper
     {
         const string Lib = "freeimage";
-        const int FIF_UNKNOWN = -1, FIF_JPEG = 2, FIF_GIF = 25, GIF_PLAYBACK = 2;
+        const int FIF_UNKNOWN = -1, FIF_ICO = 1, FIF_JPEG = 2, FIF_PBM = 7, FIF_PGM = 11, FIF_GIF = 25, GIF_PLAYBACK = 2;
         const int FIT_BITMAP = 1, FIT_RGB16 = 9, FIT_RGBA16 = 10, FIT_RGBF = 11, FIT_RGBAF = 12;
         const int FIMD_ANIMATION = 9, FIDT_LONG = 4, FILTER_BILINEAR = 2, FIQ_WUQUANT = 0;
 
@@ -37,6 +37,9 @@ namespace FreeImage
         [DllImport(Lib)] static extern IntPtr FreeImage_ColorQuantize(IntPtr dib, int quantize);
         [DllImport(Lib)] static extern IntPtr FreeImage_ConvertToRGBF(IntPtr dib);
         [DllImport(Lib)] static extern IntPtr FreeImage_Threshold(IntPtr dib, byte t);
+        [DllImport(Lib)] static extern IntPtr FreeImage_ConvertToGreyscale(IntPtr dib);
+        [DllImport(Lib)] static extern bool FreeImage_Invert(IntPtr dib);
+        [DllImport(Lib)] static extern IntPtr FreeImage_EnlargeCanvas(IntPtr dib, int left, int top, int right, int bottom, uint[] color, int flags);
         [DllImport(Lib)] static extern IntPtr FreeImage_Rescale(IntPtr dib, int width, int height, int filter);
         [DllImport(Lib)] static extern IntPtr FreeImage_MakeThumbnail(IntPtr dib, int maxPixelSize, bool convert);
         [DllImport(Lib)] static extern IntPtr FreeImage_OpenMultiBitmap(int fif, string filename, bool createNew, bool readOnly, bool keepCacheInMemory, int flags);
@@ -184,10 +187,29 @@ namespace FreeImage
             if (dib != IntPtr.Zero && fif != FIF_UNKNOWN && FreeImage_FIFSupportsWriting(fif))
             {
                 dib = Fit(dib, fif);
+                //Netpbm 的种类取决于位深：PBM 1 位（原样写位，PBM 的 1 是黑，故反相），PGM 8 位灰度
+                dib = fif == FIF_PBM ? Swap(dib, FreeImage_Threshold(dib, 128)) : fif == FIF_PGM ? Swap(dib, FreeImage_ConvertToGreyscale(dib)) : fif == FIF_ICO ? Square(dib) : dib;
+                if (fif == FIF_PBM)
+                {
+                    FreeImage_Invert(dib);
+                }
             }
             bool ok = dib != IntPtr.Zero && fif != FIF_UNKNOWN && FreeImage_Save(fif, dib, path, 0);
             FreeImage_Unload(dib);
+            if (!ok && File.Exists(path))
+            {
+                File.Delete(path);
+            }
             return ok ? 0 : Note("cannot write " + path);
+        }
+
+        //ICO 只收 256 以内的正方形：缩到 256 以内，居中放在透明的 32 位画布上
+        static IntPtr Square(IntPtr dib)
+        {
+            dib = Swap(dib, FreeImage_MakeThumbnail(dib, 256, true));
+            dib = Swap(dib, FreeImage_ConvertTo32Bits(dib));
+            int w = FreeImage_GetWidth(dib), h = FreeImage_GetHeight(dib), side = Math.Max(w, h);
+            return Swap(dib, FreeImage_EnlargeCanvas(dib, (side - w) / 2, (side - h) / 2, (side - w + 1) / 2, (side - h + 1) / 2, new uint[1], 0));
         }
 
         static IntPtr Fit(IntPtr dib, int fif)
