@@ -53,43 +53,86 @@ namespace DesktopTools.Tests
             return failed == 0 ? 0 : 1;
         }
 
-        // W1: two images added through Add Image(s), a folder chosen, JPEG chosen, Convert -> both files in that folder.
+        // W1: three images (one a GIF) added through Add Image(s), a folder chosen, JPEG chosen, Convert -> all files in
+        // that folder; the GIF converted to BMP and TIFF keeps its picture.
         static void TestW1ConvertsListedImagesIntoChosenFolder()
         {
             string src = Dir("src"), outDir = Dir("out");
             Png(Path.Combine(src, "a.png"));
             Png(Path.Combine(src, "b.png"));
+            File.WriteAllBytes(Path.Combine(src, "c.gif"), Gif);
             using (var form = Open())
             {
-                AddImages(form, src, "a.png", "b.png");
+                AddImages(form, src, "a.png", "b.png", "c.gif");
                 ChooseFolder(form, outDir);
                 Get<ComboBox>(form, "lstFormats").SelectedItem = "JPEG";
                 Check(Get<Button>(form, "btnConvert").Enabled, "Convert enabled");
                 string message = null;
                 Click(form, "btnConvert", dlg => { message = dlg.GetType().Name; Press(dlg, "OK"); });
                 Check(message == "MessageBoxForm", "completion message shown");
-                foreach (string name in new[] { "a.JPEG", "b.JPEG" })
+                foreach (string name in new[] { "a.JPEG", "b.JPEG", "c.JPEG" })
                 {
                     byte[] head = File.ReadAllBytes(Path.Combine(outDir, name)).Take(2).ToArray();
                     Check(head[0] == 0xFF && head[1] == 0xD8, name + " is a JPEG");
                 }
                 Check(Directory.GetFiles(root).Length == 0, "nothing written beside the folder");
                 Check(Get<ListBox>(form, "lstImages").Items.Count == 0, "list cleared");
+                foreach (string format in new[] { "BMP", "TIFF" })
+                {
+                    AddImages(form, src, "c.gif");
+                    ChooseFolder(form, outDir);
+                    Get<ComboBox>(form, "lstFormats").SelectedItem = format;
+                    Click(form, "btnConvert", dlg => Press(dlg, "OK"));
+                    using (var img = new Bitmap(Path.Combine(outDir, "c." + format)))
+                        Check(img.Width == 4 && img.Height == 4 && img.GetPixel(0, 0).ToArgb() != Color.Red.ToArgb()
+                            && img.GetPixel(1, 1).ToArgb() == Color.Red.ToArgb(), "c." + format + " has the GIF's picture");
+                }
             }
         }
 
-        // C1: imageConvert <dir> *.png writes <name>.bmp beside each PNG, transparent pixels drawn white.
+        // C1: imageConvert <dir> *.png (and *.gif) writes <name>.bmp beside each image, transparent pixels drawn white.
         static void TestC1WritesBmpOnWhite()
         {
             string png = Path.Combine(root, "t.png");
             Png(png);
+            File.WriteAllBytes(Path.Combine(root, "g.gif"), Gif);
             Assembly cli = Assembly.Load("ImageConvert.Cli");
-            cli.GetType("imageConvert.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new[] { root, "*.png" } });
-            using (var bmp = new Bitmap(Path.Combine(root, "t.bmp")))
+            foreach (string pattern in new[] { "*.png", "*.gif" })
+                cli.GetType("imageConvert.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { new[] { root, pattern } });
+            foreach (string name in new[] { "t.bmp", "g.bmp" })
+                using (var bmp = new Bitmap(Path.Combine(root, name)))
+                {
+                    Check(bmp.GetPixel(0, 0).ToArgb() == Color.White.ToArgb(), name + ": transparent pixel white");
+                    Check(bmp.GetPixel(1, 1).ToArgb() == Color.Red.ToArgb(), name + ": opaque pixel kept");
+                }
+        }
+
+        // Double-clicking a listed image hands its path, as one argument, to the opener (a stand-in xdg-open on PATH).
+        static void TestDoubleClickHandsPathToOpener()
+        {
+            string png = Path.Combine(root, "a b.png"), opened = Path.Combine(root, "opened");
+            Png(png);
+            File.WriteAllText(Path.Combine(root, "xdg-open"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + opened + ".tmp' && mv '" + opened + ".tmp' '" + opened + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(root, "xdg-open")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", root + ":" + path);
+            try
             {
-                Check(bmp.GetPixel(0, 0).ToArgb() == Color.White.ToArgb(), "transparent pixel white");
-                Check(bmp.GetPixel(1, 1).ToArgb() == Color.Red.ToArgb(), "opaque pixel kept");
+                using (var form = Open())
+                {
+                    AddImages(form, root, "a b.png");
+                    var list = Get<ListBox>(form, "lstImages");
+                    list.SelectedIndex = 0;
+                    typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
+                    for (int i = 0; i < 50 && !File.Exists(opened); i++)
+                        System.Threading.Thread.Sleep(100);
+                    Check(File.Exists(opened) && File.ReadAllText(opened) == png + "\n", "opener given the path");
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
             }
         }
 
@@ -174,6 +217,9 @@ namespace DesktopTools.Tests
         {
             return Directory.CreateDirectory(Path.Combine(root, name)).FullName;
         }
+
+        // A 4x4 GIF, palette blue (transparent) and red; pixel (0,0) is the blue, the rest red.
+        static readonly byte[] Gif = Convert.FromBase64String("R0lGODlhBAAEAIAAAAAA//8AACH5BAEAAAAALAAAAAAEAAQAAAIERI6pBQA7");
 
         // A 4x4 red PNG whose pixel (0,0) is fully transparent.
         static void Png(string path)

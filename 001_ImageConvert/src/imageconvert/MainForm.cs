@@ -269,7 +269,11 @@ namespace imageconvert
 		/// </summary>
 		private void lnkSite_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{
-			System.Diagnostics.Process.Start("http://www.imagetool.example/");	
+			// On Linux the URL goes to the system's opener (xdg-utils).
+			if(Environment.OSVersion.Platform == PlatformID.Unix)
+				System.Diagnostics.Process.Start("xdg-open", "http://www.imagetool.example/");
+			else
+				System.Diagnostics.Process.Start("http://www.imagetool.example/");	
 		}
 
 		/// <summary>
@@ -375,32 +379,35 @@ namespace imageconvert
 				// For example, "photo.jpg" converted to PNG in folder "D:\out" is saved as
 				// "D:\out\photo.PNG" (in "/home/out" as "/home/out/photo.PNG" on Linux).
 				fn = dir + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileNameWithoutExtension(lstImages.Items[i].ToString()) + "." + lstFormats.Items[lstFormats.SelectedIndex].ToString();
+				// libgdiplus saves indexed images (GIF, palette PNG) wrongly, so a 32-bit copy is saved.
+				Bitmap copy = new Bitmap(img);
 				// These cases must match the combo box items in lower case. An item with no case
 				// here saves nothing.
 				switch (lstFormats.Items[lstFormats.SelectedIndex].ToString().ToLower())
 				{
 					case "gif":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Gif);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Gif);
 						break;
 					case "png":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Png);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Png);
 						break;
 					case "jpeg":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Jpeg);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Jpeg);
 						break;
 					case "tiff":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Tiff);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Tiff);
 						break;
 					case "wmf":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Wmf);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Wmf);
 						break;
 					case "bmp":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Bmp);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Bmp);
 						break;
 					case "emf":
-						img.Save(fn, System.Drawing.Imaging.ImageFormat.Emf);
+						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Emf);
 						break;
 				}
+				copy.Dispose();
 				// Image.FromFile keeps the source file locked until the image is disposed.
 				img.Dispose();
 				// The loop runs on the UI thread, so this lets the progress bar repaint between
@@ -452,7 +459,13 @@ namespace imageconvert
 		private void lstImages_DoubleClick(object sender, System.EventArgs e)
 		{
 			if(lstImages.SelectedIndex !=-1)
-				System.Diagnostics.Process.Start(dFiles[lstImages.SelectedIndex].ToString());
+			{
+				// On Linux the path goes to the system's opener (xdg-utils), as one argument.
+				if(Environment.OSVersion.Platform == PlatformID.Unix)
+					System.Diagnostics.Process.Start("xdg-open", "\"" + dFiles[lstImages.SelectedIndex].ToString() + "\"");
+				else
+					System.Diagnostics.Process.Start(dFiles[lstImages.SelectedIndex].ToString());
+			}
 
 		}
 

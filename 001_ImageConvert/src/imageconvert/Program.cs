@@ -14,7 +14,7 @@ namespace imageConvert
             foreach (String f in files)
             {
                 Image img = Image.FromFile(f);
-                Bitmap newImg = new Bitmap(img.Width, img.Height, img.PixelFormat);
+                Bitmap newImg = new Bitmap(img.Width, img.Height);
                 Graphics gfx = Graphics.FromImage(newImg);
                 gfx.Clear(Color.White);
                 gfx.DrawImage(img, 0, 0, img.Width, img.Height);
