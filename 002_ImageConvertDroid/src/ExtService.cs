@@ -113,7 +113,7 @@ namespace ImageConvert.Droid
             intent.SetFlags(ActivityFlags.GrantReadUriPermission);
             // The authority must match the FileProvider declared by the app, and the file must lie
             // under its configured paths, or GetUriForFile throws.
-            var resUri = FileProvider.GetUriForFile(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity,
+            var resUri = AndroidX.Core.Content.FileProvider.GetUriForFile(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity,
                      "com.beldario.imageconvert.fileprovider", previewFile);
             intent.SetDataAndType(resUri, "image/*");
 
@@ -169,7 +169,7 @@ namespace ImageConvert.Droid
                 else
                 {
                     Java.IO.File outFile = new Java.IO.File(Xamarin.Essentials.FileSystem.AppDataDirectory, dstPath);
-                    Stream stream = context.Assets.Open(srcPath);
+                    System.IO.Stream stream = context.Assets.Open(srcPath);
                     Java.IO.FileOutputStream fileOutputStream = new Java.IO.FileOutputStream(outFile);
                     byte[] buff = new byte[1024];
                     int byteCount = 0;
@@ -263,8 +263,8 @@ namespace ImageConvert.Droid
 	public static	bool isApplicationAvilible(Context context,string appPackageName)
         {
             PackageManager packageManager = context.PackageManager;
-            // On Android 11 and later this list only holds packages visible to the app, so an
-            // installed store can be missed.
+            // On Android 11 and later this list only holds packages visible to the app: the stores
+            // that ScoreApp names are declared in the manifest's <queries>.
             IList<PackageInfo> packageInfos = packageManager.GetInstalledPackages(PackageInfoFlags.Activities);
             if (packageInfos != null)
             {
