@@ -70,7 +70,7 @@ namespace ImageConvert
         {
             if (inFile.ToLower().EndsWith(".svg"))
             {
-                string tempFile = PathManager.TempPathFile(Path.GetFileNameWithoutExtension(inFile) + ".png");
+                string tempFile = PathManager.TempPathFile(Path.GetFileName(inFile) + ".png");
                 float width = 2048f;
                 float height = 2048f;
                 var svg = new SkiaSharp.Extended.Svg.SKSvg();

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace AppTests
 {
-    // A2, A4, A5, A7 (Home's sources) and A8 (ImageConvertPage): the VIP gate, GIF frames, GIF assembly, an SVG source
+    // A2, A4, A5, A7 (Home's sources) and A8 (ImageConvertPage): the VIP gate, GIF frames, GIF assembly (SVG and downloaded sources too), an SVG source
     public class ConvertTests
     {
         static readonly Dictionary<string, (string, byte[])> served = new Dictionary<string, (string, byte[])>();
@@ -325,6 +325,24 @@ namespace AppTests
             ((ImageButton)Media(page, files[1], 1)).SendClicked();
             Convert(host, null);
             Assert.Equal(new SKSizeI(400, 300), SKCodec.Create(Save("big.gif")).Info.Size);
+        }
+
+        // GIF target: SVG sources give their frames; a downloaded source (its own file in the temp folder) is kept
+        [Fact]
+        public void GifTargetKeepsSvgFramesAndDownloads()
+        {
+            using var host = Start();
+            var pics = Path.Combine(host.Home, "pics");
+            host.Answer(Serve("/gif.png", "image/png", File.ReadAllBytes(Image(Path.Combine(pics, "red.png")))));
+            Tile(host, "网络图片");
+            Converter(host, 1);
+            File.WriteAllText(Path.Combine(pics, "wide.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"200\" height=\"100\"><rect width=\"200\" height=\"100\" fill=\"#0000ff\"/></svg>");
+            File.WriteAllText(Path.Combine(pics, "tall.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"50\" height=\"100\"><rect width=\"50\" height=\"100\" fill=\"#00ff00\"/></svg>");
+            AddItem(host, "本机文件", Path.Combine(pics, "wide.svg") + ":" + Path.Combine(pics, "tall.svg"));
+            var files = Converter(host, 3);
+            Convert(host, "GIF");
+            Assert.Equal(3, SKCodec.Create(Directory.GetFiles(PathManager.SavePath(), "*.gif").Single()).FrameCount);
+            Assert.True(File.Exists(files[0].Path));
         }
 
         // an SVG source is rendered (its thumbnail too) and written in the chosen type

@@ -357,7 +357,7 @@ namespace ImageConvert.ViewModels
                             FreeImage.FreeImageWrapper.GetErrorMsg(sb);
 
                             Console.WriteLine(sb);
-                            foreach (var j in items) {
+                            foreach (var j in items.Where(j => !files.Any(f => f.Path.ToLower() == j.ToLower()))) {
                                 File.Delete(j);
                             }
                         }
