@@ -47,7 +47,8 @@ namespace AppTests
             Assert.Equal(new[] { Save("p.png"), Save("q.jpg") }, Converter(host, 2).Select(f => f.Path).OrderBy(p => p));
         }
 
-        // A9: the save folder listed with thumbnails, sorted, searched, new folder, into it and back, preview, more actions
+        // A9: the save folder listed with thumbnails, sorted, searched (a sort keeps the search, clearing it shows every row),
+        // new folder (with its more button), into it and back, preview, more actions (rename of a file without extension too)
         [Fact]
         public void LibraryBrowsesAndActs()
         {
@@ -70,19 +71,23 @@ namespace AppTests
             search.Text = "PNG";
             ((ISearchBarController)search).OnSearchButtonPressed();
             Assert.Equal(new[] { "b.png" }, Names(host));
+            AppHost.Tap(sort.Tabs[0]);
+            Assert.Equal(new[] { "b.png" }, Names(host));
             search.Text = "";
-            Assert.Equal(3, Names(host).Length);
+            Assert.Equal(new[] { "c.jpg", "a.bmp", "b.png" }, Names(host));
 
             host.Answer("sub", "sub");
             var add = page.FindByName<ImageButton>("btnAddFolder");
             add.SendClicked();
             host.RunUntil(() => Names(host)[0] == "sub");
+            Assert.Equal("more.png", Item(host, "sub").OpIcon);
             Assert.True(Directory.Exists(Save("sub")));
             add.SendClicked();
             host.RunUntil(() => host.Output.Contains("[toast error] 文件夹已存在!"));
             Vm(host).ItemTapped.Execute(Item(host, "sub"));
             Assert.Equal("/sub", page.Title);
             Assert.Empty(Names(host));
+            File.WriteAllText(Save("notes"), "");
             Vm(host).BackParentFolder.Execute(null);
             Assert.Equal("我的文件库", page.Title);
 
@@ -94,6 +99,8 @@ namespace AppTests
             More(host, "b.png", "重命名", "d");
             host.RunUntil(() => File.Exists(Save("d.png")));
             Assert.Contains("d.png", Names(host));
+            More(host, "notes", "重命名", "todo");
+            host.RunUntil(() => File.Exists(Save("todo")));
             More(host, "a.bmp", "删除");
             host.RunUntil(() => !File.Exists(Save("a.bmp")));
             Assert.DoesNotContain("a.bmp", Names(host));
@@ -101,7 +108,9 @@ namespace AppTests
             Assert.Equal(Save("d.png"), Converter(host, 1)[0].Path);
         }
 
-        // A10: a folder and a file moved into another folder; a file of the same name there: asked, kept or overwritten
+        // A10: a folder and a file moved into another folder; a file of the same name there: asked, kept or overwritten;
+        // moving sub/sub, the move page opens at /sub and goes up from /sub/d1/sub to /sub/d1; the library's parent button
+        // goes from /sub/sub to /sub
         [Fact]
         public void FoldersPageMovesAndAsksBeforeOverwriting()
         {
@@ -139,6 +148,23 @@ namespace AppTests
             Move("x.png", "1");
             Assert.False(File.Exists(Save("x.png")));
             Assert.Equal(10, SkiaSharp.SKBitmap.Decode(Save("sub/x.png")).Width);
+
+            Directory.CreateDirectory(Save("sub/sub"));
+            Directory.CreateDirectory(Save("sub/d1/sub"));
+            Vm(host).ItemTapped.Execute(Item(host, "sub"));
+            More(host, "sub", "移动");
+            host.RunUntil(() => host.Shell.CurrentPage is FoldersPage);
+            var folders = (FoldersViewModel)host.Shell.CurrentPage.BindingContext;
+            Assert.Equal("/sub", folders.Title);
+            folders.ItemTapped.Execute("d1");
+            folders.ItemTapped.Execute("sub");
+            folders.ItemTapped.Execute("返回上级目录(../)");
+            Assert.Equal("/sub/d1", folders.Title);
+            host.Shell.CurrentPage.Navigation.PopAsync();
+            host.RunUntil(() => host.Shell.CurrentPage is FilesPage);
+            Vm(host).ItemTapped.Execute(Item(host, "sub"));
+            Vm(host).BackParentFolder.Execute(null);
+            Assert.Equal("/sub", host.Shell.CurrentPage.Title);
         }
     }
 }

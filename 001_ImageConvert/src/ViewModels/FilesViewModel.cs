@@ -16,6 +16,8 @@ namespace ImageConvert.ViewModels
     {
         public string OrgPath { get; set; }
         private ObservableCollection<FileItem> orgItems;
+        private string searchText = "";
+        private string opIcon;
         private ObservableCollection<FileItem> curItems;
         public ObservableCollection<FileItem> CurItems
         {
@@ -55,6 +57,7 @@ namespace ImageConvert.ViewModels
             {
                 if (path == OrgPath)
                 {
+                    fi.OpIcon = opIcon;
                     CurItems.Add(fi);
                 }
             };
@@ -121,6 +124,7 @@ namespace ImageConvert.ViewModels
         public void LoadPath(string path)
         {
             var bIsBrowser = (Xamarin.Forms.Shell.Current.CurrentPage as FilesPage).IsBrowser;
+            opIcon = bIsBrowser ? "more.png" : "unselected.png";
             var entries = Directory.GetFileSystemEntries(path);
             List<FileItem> items = new List<FileItem>();
             foreach (string entry in entries)
@@ -138,7 +142,7 @@ namespace ImageConvert.ViewModels
                     Name = finfo.Name,
                     Icon = icon,
                     IsDir = isDir,
-                    OpIcon = bIsBrowser ? "more.png" : "unselected.png",
+                    OpIcon = opIcon,
                     ModifyTime = finfo.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"),
                 };
                 items.Add(item);
@@ -169,6 +173,7 @@ namespace ImageConvert.ViewModels
 
         public void OnSearch(string searchText)
         {
+            this.searchText = searchText;
             if (searchText == "")
             {
                 if (orgItems != null)
@@ -198,19 +203,17 @@ namespace ImageConvert.ViewModels
             sortType = sortIndex;
             if (sortIndex == 0)
             {
-                CurItems = new ObservableCollection<FileItem>(CurItems.OrderBy(i => i.ModifyTime).Reverse());
-                orgItems = CurItems;
+                orgItems = new ObservableCollection<FileItem>(orgItems.OrderBy(i => i.ModifyTime).Reverse());
             }
             else if (sortIndex == 1)
             {
-                CurItems = new ObservableCollection<FileItem>(CurItems.OrderBy(i => i.Name));
-                orgItems = CurItems;
+                orgItems = new ObservableCollection<FileItem>(orgItems.OrderBy(i => i.Name));
             }
             else if (sortIndex == 2)
             {
-                CurItems = new ObservableCollection<FileItem>(CurItems.OrderBy(i => Path.GetExtension(i.Name)));
-                orgItems = CurItems;
+                orgItems = new ObservableCollection<FileItem>(orgItems.OrderBy(i => Path.GetExtension(i.Name)));
             }
+            OnSearch(searchText);
         }
 
         public void OnLayoutType(int layoutIndex)
@@ -339,7 +342,7 @@ namespace ImageConvert.ViewModels
                 }
                 else if (actionName == "重命名")
                 {
-                    var initVal = item.IsDir ? item.Name : item.Name.Replace(Path.GetExtension(item.Name), "");
+                    var initVal = item.IsDir ? item.Name : Path.GetFileNameWithoutExtension(item.Name);
                     var newName = await Xamarin.Forms.Shell.Current.CurrentPage.DisplayPromptAsync("输入新名称", null, "确定", "取消", "", 128, null, initVal);
                     if (newName == null || newName == "")
                     {
@@ -405,6 +408,7 @@ namespace ImageConvert.ViewModels
                 Name = result,
                 Icon = "folder.png",
                 IsDir = true,
+                OpIcon = opIcon,
                 ModifyTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             };
             CurItems.Insert(0, newItem);
@@ -412,7 +416,7 @@ namespace ImageConvert.ViewModels
 
         private async void OnBackParentFolder()
         {
-            string newPath = OrgPath.Replace('/' + Path.GetFileName(OrgPath), "");
+            string newPath = Path.GetDirectoryName(OrgPath);
             if (PathManager.SavePath() != OrgPath)
             {
                 LoadPath(newPath);

@@ -39,7 +39,7 @@ namespace ImageConvert.ViewModels
         public void SetPath(string path)
         {
             this.opFile = path;
-            EnterPath(path.Replace("/" + Path.GetFileName(path), ""));
+            EnterPath(Path.GetDirectoryName(path));
         }
 
         protected void EnterPath(string path)
@@ -69,7 +69,7 @@ namespace ImageConvert.ViewModels
 
             if (item == "返回上级目录(../)")
             {
-                string newPath = rootPath.Replace("/" + Path.GetFileName(rootPath), "");
+                string newPath = Path.GetDirectoryName(rootPath);
                 EnterPath(newPath);
 
             }
