@@ -184,6 +184,7 @@ namespace ImageConvert
                 httpClient.DefaultRequestHeaders.Add(HEADER_ID, id);
                 httpClient.DefaultRequestHeaders.Add(HEADER_SKEY, skey);
                 UserDefault.Shared().SetObject("loginType", "device");
+                UserDefault.Shared().Flush();
                 this.isLogined = true;
                 
                 UserInfoDelegate?.Invoke();
@@ -433,6 +434,11 @@ namespace ImageConvert
                 {
                     userInfo["mobile"] = phoneNo;
                     UserInfoDelegate.Invoke();
+                }
+                if (1 == step && UserDefault.Shared().ObjectForKey("loginType", "") == "account")
+                {
+                    UserDefault.Shared().SetObject("account", phoneNo);
+                    UserDefault.Shared().Flush();
                 }
                 return null;
             }

@@ -13,7 +13,7 @@ namespace DesktopHost
         public static App Start()
         {
             Forms.Init();
-            DependencyService.RegisterSingleton(new IExtService());
+            DependencyService.RegisterSingleton<IExtService>(new ExtService());
             DependencyService.Register<IStatusBarPlatformSpecific, Statusbar>();
             var app = new App();
             Forms.LoadApplication(app);

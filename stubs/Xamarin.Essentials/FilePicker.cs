@@ -11,6 +11,11 @@ namespace Xamarin.Essentials
 {
     public static class FilePicker
     {
+        public static async Task<FileResult> PickAsync(PickOptions options = null)
+        {
+            return (await PickMultipleAsync(options))?.FirstOrDefault();
+        }
+
         public static Task<IEnumerable<FileResult>> PickMultipleAsync(PickOptions options = null)
         {
             var tcs = new TaskCompletionSource<IEnumerable<FileResult>>();
@@ -26,6 +31,7 @@ namespace Xamarin.Essentials
 
     public class PickOptions
     {
+        public static PickOptions Images { get; } = new PickOptions();
     }
 
     public abstract class FileBase

@@ -34,7 +34,8 @@ namespace AppTests
         }
 
         // A13: 帐号登录 with an unregistered phone binds it to the guest account by a code (wrong code refused, countdown runs);
-        // then 绑定手机 changes the phone: an unregistered old phone is refused, the old phone's code, then the new phone's
+        // then 绑定手机 changes the phone: an unregistered old phone is refused, the old phone's code, then the new phone's;
+        // AccountPage shows the new phone, and a restart logs the account in with it on this device
         [Fact]
         public void PhoneLoginBindsByCodeAndChangesPhone()
         {
@@ -79,6 +80,14 @@ namespace AppTests
             host.RunUntil(() => host.Output.Contains("[toast success] 手机更换成功！"));
             Assert.Equal(p2, User.Shared().PhoneNo());
             Assert.Contains(AppHost.ServerLines(), l => l.EndsWith("phone " + p1 + " -> " + p2));
+            host.RunUntil(() => Ui.Top(host) is AccountPage);
+            Assert.Equal(p2, Ui.Value(Ui.Top(host), "绑定手机"));
+
+            host.Dispose();
+            using var restarted = new AppHost(host.Home);
+            Ui.LoggedIn(restarted);
+            Assert.Equal(p2, User.Shared().PhoneNo());
+            Assert.Contains(AppHost.ServerLines(), l => l.StartsWith("login phone " + p2));
         }
 
         // A13: 其他帐号登录 with an unregistered phone registers it (注册新号); a new device then logs in with a code, a wrong code refused
@@ -122,7 +131,8 @@ namespace AppTests
         }
 
         // A14 and IsDev: a server (state in test code) whose config has dis 0 and newVer 1, two phone accounts trusted on this device.
-        // With the local setting dis 1 the app is not in dev mode: nickname, sex and avatar change, 退出帐号 logs the device in.
+        // With the local setting dis 1 the app is not in dev mode: nickname, sex and avatar change (取消 changes nothing),
+        // 退出帐号 logs the device in, and so does the next start.
         // Without it the app is in dev mode: no VIP rows, 关于 offers the new version, 注销帐号 deletes the account.
         [Fact]
         public void AccountPageEditsLogsOutAndDeletesInDevMode()
@@ -131,10 +141,9 @@ namespace AppTests
             string url = Ui.StartServer("{\"Cfg\": {\"newVer\": 1, \"newMsgs\": \"\", \"dis\": 0, \"wx\": 0}, \"Accounts\": {"
                 + "\"30001\": {\"UserId\": \"30001\", \"Mobile\": \"13000000001\", \"Devices\": [\"dev-acc\"]},"
                 + "\"30002\": {\"UserId\": \"30002\", \"Mobile\": \"13000000002\", \"Devices\": [\"dev-acc\"]}}}", log);
-            string home = Ui.Home(new JObject { ["mainUrl"] = url, ["loginType"] = "account", ["account"] = "13000000001", ["dis"] = "1" });
+            string home = Ui.Home(new JObject { ["mainUrl"] = url, ["loginType"] = "account", ["account"] = "13000000001", ["dis"] = "1" }, "dev-acc");
             using (var host = new AppHost(home))
             {
-                TestExt.Register("dev-acc");
                 Assert.Equal("30001", Ui.LoggedIn(host));
                 Assert.False(User.Shared().IsDev());
                 var user = host.ShowTab(2);
@@ -150,27 +159,36 @@ namespace AppTests
                 host.Answer("男");
                 AppHost.Tap(Ui.Row(page, "性别"));
                 host.RunUntil(() => Ui.Value(page, "性别") == "男");
+                host.Answer("取消");
+                AppHost.Tap(Ui.Row(page, "性别"));
+                string shot = Ui.Png(host);
+                host.Answer(shot);
                 AppHost.Tap(Ui.Row(page, "头像"));
                 host.RunUntil(() => Ui.Value(page, "头像").StartsWith(url + "uploads/"));
+                Assert.Equal("男", Ui.Value(page, "性别"));
                 using var http = new HttpClient();
-                Assert.Equal(File.ReadAllBytes(((TestExt)DependencyService.Get<IExtService>()).Picked), http.GetByteArrayAsync(Ui.Value(page, "头像")).Result);
+                Assert.Equal(File.ReadAllBytes(shot), http.GetByteArrayAsync(Ui.Value(page, "头像")).Result);
 
                 host.Answer("1");
                 AppHost.Tap(Ui.Row(page, "退出帐号"));
                 host.RunUntil(() => Ui.Top(host) == user);
                 Assert.Equal("", User.Shared().PhoneNo());
             }
+            using (var host = new AppHost(home))
+            {
+                Ui.LoggedIn(host);
+                Assert.Equal("", User.Shared().PhoneNo());
+            }
             Ui.WriteSettings(home, new JObject { ["mainUrl"] = url, ["loginType"] = "account", ["account"] = "13000000002" });
             using (var host = new AppHost(home))
             {
-                var ext = TestExt.Register("dev-acc");
                 Assert.Equal("30002", Ui.LoggedIn(host));
                 Assert.True(User.Shared().IsDev());
                 var user = host.ShowTab(2);
                 Assert.Null(Ui.Row(user, "会员到期时间"));
                 host.Answer("1");
                 AppHost.Tap(Ui.Row(user, "关于"));
-                host.RunUntil(() => ext.Opened.Count == 1);
+                host.RunUntil(() => host.Output.Contains("[app store] "));
                 Assert.Contains("[alert] 提示: 有新版本，是否更新", host.Output);
 
                 Open(host, user, "帐号");

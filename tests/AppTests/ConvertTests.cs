@@ -149,13 +149,16 @@ namespace AppTests
 
         static string Save(string name) => PathManager.SavePathFile(name);
 
-        // A2: on this host the album picks nothing: the converter opens with the add item alone
+        // A2: the album's picks (a line of paths on this host) open the converter, with their thumbnails
         [Fact]
         public void AlbumOpensTheConverter()
         {
             using var host = Start(false);
+            host.Answer(Image(Path.Combine(host.Home, "pics", "a.png")) + ":" + Image(Path.Combine(host.Home, "pics", "b.jpg")));
             Tile(host, "相册图片");
-            Assert.Empty(Converter(host, 0));
+            var files = Converter(host, 2);
+            Assert.Equal(new[] { "a.png", "b.jpg" }, files.Select(f => f.FileName));
+            Assert.All(files, f => Assert.NotNull(SKBitmap.Decode(f.Thumb)));
         }
 
         // A4: the image at the prompted URL is downloaded and named by its content type; another type: the error toast
@@ -209,16 +212,17 @@ namespace AppTests
             Assert.All(files, f => Assert.NotNull(SKBitmap.Decode(f.Path)));
         }
 
-        // A8: add through each action-sheet choice, drag to reorder, delete, preview, no type -> alert, 转换 into the save folder
+        // A8: add through each action-sheet choice (the album's pick cancelled), drag to reorder, delete, preview, no type -> alert, 转换 into the save folder
         [Fact]
         public void ConverterAddsOrdersAndConverts()
         {
             using var host = Start();
             var pics = Path.Combine(host.Home, "pics");
             Image(Save("lib.png"));
+            host.Answer("");
             Tile(host, "相册图片");
             Converter(host, 0);
-            AddItem(host, "相册");
+            AddItem(host, "相册", "");
             AddItem(host, "本机文件", Image(Path.Combine(pics, "a.png")) + ":" + Image(Path.Combine(pics, "b.bmp")));
             Converter(host, 2);
             AddItem(host, "网络图片", Serve("/a8.png", "image/png", File.ReadAllBytes(Path.Combine(pics, "a.png"))));

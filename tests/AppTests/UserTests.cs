@@ -12,28 +12,6 @@ using Xunit;
 
 namespace AppTests
 {
-    // the host's IExtService with a fixed device id and an album pick; it records the urls it opens
-    public class TestExt : IExtService
-    {
-        public string DeviceId;
-        public string Picked;
-        public readonly List<string> Opened = new List<string>();
-
-        public override Task<string> GetDeviceUuid() => DeviceId == null ? base.GetDeviceUuid() : Task.FromResult(DeviceId);
-        public override Task<MediaFile> ImageFromAlbum(bool bOrg = false) => Task.FromResult(new MediaFile { Path = Picked });
-        public override void OpenUrl(string url) => Opened.Add(url);
-        public override void OpenAppStore(string appId) => Opened.Add("store " + appId);
-
-        public static TestExt Register(string deviceId = null)
-        {
-            var ext = new TestExt { DeviceId = deviceId, Picked = Path.Combine(AppContext.BaseDirectory, "shot.png") };
-            // a 1x1 PNG
-            File.WriteAllBytes(ext.Picked, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="));
-            DependencyService.RegisterSingleton<IExtService>(ext);
-            return ext;
-        }
-    }
-
     static class Ui
     {
         public static IEnumerable<Element> All(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
@@ -69,13 +47,26 @@ namespace AppTests
             return url;
         }
 
-        // a HOME whose plain JSON settings file holds these settings
-        public static string Home(JObject settings)
+        // a HOME whose plain JSON settings file holds these settings, and where the host keeps this device id
+        public static string Home(JObject settings, string deviceId = null)
         {
             string home = Directory.CreateTempSubdirectory("AppTestsHome").FullName;
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(home, true);
             WriteSettings(home, settings);
+            if (deviceId != null)
+            {
+                Directory.CreateDirectory(Path.Combine(home, ".local", "share", "ImageConvert"));
+                File.WriteAllText(Path.Combine(home, ".local", "share", "ImageConvert", "device-uuid"), deviceId);
+            }
             return home;
+        }
+
+        // a picture file (a 1x1 PNG) for the album picks
+        public static string Png(AppHost host)
+        {
+            string file = Path.Combine(host.Home, "shot.png");
+            File.WriteAllBytes(file, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="));
+            return file;
         }
 
         public static string Settings(string home) => Path.Combine(home, "Documents", ".user", "usercfg");
@@ -118,8 +109,7 @@ namespace AppTests
         {
             string end = DateTime.Now.AddSeconds(15).ToString("yyyy-MM-dd HH:mm:ss");
             string url = Ui.StartServer("{\"Accounts\": {\"20001\": {\"UserId\": \"20001\", \"OutTime\": \"" + end + "\"}}, \"Devices\": {\"dev-vip\": \"20001\"}}", new List<string>());
-            using var host = new AppHost(Ui.Home(new JObject { ["mainUrl"] = url }));
-            TestExt.Register("dev-vip");
+            using var host = new AppHost(Ui.Home(new JObject { ["mainUrl"] = url }, "dev-vip"));
             Assert.Equal("20001", Ui.LoggedIn(host));
             Assert.True(User.Shared().IsVip());
             var page = (UserPage)host.ShowTab(2);
@@ -134,7 +124,6 @@ namespace AppTests
         public void StoreShowsProductsAndPaymentStaysUnpaid()
         {
             using var host = new AppHost();
-            var ext = TestExt.Register();
             Ui.LoggedIn(host);
             var page = (UserPage)host.ShowTab(2);
             AppHost.Tap(Ui.Row(page, "会员到期时间"));
@@ -152,7 +141,7 @@ namespace AppTests
 
             Ui.Button(store, "隐私政策").SendClicked();
             Ui.Button(store, "服务条款").SendClicked();
-            Assert.Equal(new[] { "https://legal.example/ic/ayszc.html", "https://legal.example/ic/afutk.html" }, ext.Opened);
+            Assert.Contains("[open] https://legal.example/ic/ayszc.html\n[open] https://legal.example/ic/afutk.html", host.Output);
         }
 
         // A16: fewer than 5 characters are refused with the toast; a message with a screenshot reaches the server
@@ -160,7 +149,6 @@ namespace AppTests
         public void FeedbackWithAScreenshotReachesTheServer()
         {
             using var host = new AppHost();
-            TestExt.Register();
             Ui.LoggedIn(host);
             AppHost.Tap(Ui.Row(host.ShowTab(2), "问题/建议"));
             host.RunUntil(() => Ui.Top(host) is FeedbackPage);
@@ -170,8 +158,10 @@ namespace AppTests
             submit.Activate();
             Assert.Contains("[toast error] 输入文字不能少于5个！", host.Output);
 
+            string shot = Ui.Png(host);
+            host.Answer(shot);
             AppHost.Tap(Ui.All(page).OfType<Frame>().First(f => f.GestureRecognizers.Count > 0));
-            host.RunUntil(() => ((FeedbackViewModel)page.BindingContext).Image1 != "add.png");
+            host.RunUntil(() => ((FeedbackViewModel)page.BindingContext).Image1 == shot);
             page.FindByName<Editor>("txtEditor").Text = "转换后的图片打不开";
             int feedback = Count("feedback:");
             submit.Activate();
@@ -204,7 +194,8 @@ namespace AppTests
             }
         }
 
-        // A12 restore, A17: after 恢复购买 the platform's pay callbacks show their messages; a payCheck goes to the server and stays unpaid
+        // A12 restore, A17: 恢复购买 ends in 恢复失败 (the store has nothing to restore); then the platform's pay callbacks
+        // show their messages; a payCheck goes to the server and stays unpaid
         [Fact]
         public void PaymentCallbacksAfterRestore()
         {
@@ -213,7 +204,6 @@ namespace AppTests
             var callback = DependencyService.Get<IExtService>().PayCallback;
             AppHost.Tap(Ui.Row(host.ShowTab(2), "恢复购买"));
             Assert.True(User.Shared().IsShowPayMsg);
-            callback("{\"flag\":\"restoreFailed\"}");
             host.RunUntil(() => host.Output.Contains("[toast error] 恢复失败！"));
             callback("{\"flag\":\"showTip\",\"msg\":\"正在连接商店\"}");
             Assert.Contains("[toast] 正在连接商店", host.Output);

@@ -224,7 +224,7 @@ namespace ImageConvert.ViewModels
             else if (keyValue.KeyStr == "性别")
             {
                 var selectStr = await Shell.Current.CurrentPage.DisplayActionSheet("选择性别", "取消", null, "男", "女");
-                if (selectStr == null || selectStr == "" || selectStr == UserName)
+                if (selectStr == null || selectStr == "" || selectStr == "取消")
                     return;
 
                 await User.Shared().ChangeInfo("gander", selectStr == "男" ? 1 : 2);                  

@@ -1,3 +1,4 @@
+using ImageConvert.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -9,6 +10,12 @@ namespace ImageConvert.Views
         public AccountPage()
         {
             InitializeComponent();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            ((AccountViewModel)BindingContext).LoadAccountInfo();
         }
     }
 }
