@@ -380,34 +380,35 @@ namespace imageconvert
 				// "D:\out\photo.PNG" (in "/home/out" as "/home/out/photo.PNG" on Linux).
 				fn = dir + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileNameWithoutExtension(lstImages.Items[i].ToString()) + "." + lstFormats.Items[lstFormats.SelectedIndex].ToString();
 				// libgdiplus saves indexed images (GIF, palette PNG) wrongly, so a 32-bit copy is saved.
-				Bitmap copy = new Bitmap(img);
+				Image org = img;
+				img = new Bitmap(org);
+				org.Dispose();
 				// These cases must match the combo box items in lower case. An item with no case
 				// here saves nothing.
 				switch (lstFormats.Items[lstFormats.SelectedIndex].ToString().ToLower())
 				{
 					case "gif":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Gif);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Gif);
 						break;
 					case "png":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Png);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Png);
 						break;
 					case "jpeg":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Jpeg);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Jpeg);
 						break;
 					case "tiff":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Tiff);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Tiff);
 						break;
 					case "wmf":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Wmf);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Wmf);
 						break;
 					case "bmp":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Bmp);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Bmp);
 						break;
 					case "emf":
-						copy.Save(fn, System.Drawing.Imaging.ImageFormat.Emf);
+						img.Save(fn, System.Drawing.Imaging.ImageFormat.Emf);
 						break;
 				}
-				copy.Dispose();
 				// Image.FromFile keeps the source file locked until the image is disposed.
 				img.Dispose();
 				// The loop runs on the UI thread, so this lets the progress bar repaint between
