@@ -24,6 +24,7 @@ namespace ImageConvert.Droid
             CrossCurrentActivity.Current.Init(this, savedInstanceState);
             Rg.Plugins.Popup.Popup.Init(this);
             global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
+            Uniforms.Images.Droid.RoundedImageRenderer.Init();
             LoadApplication(new App());
         }
 
