@@ -43,7 +43,7 @@ namespace DesktopHost
 
         public override void PreviewImages(string[] images, int startIndex, int moreOrSave)
         {
-            Console.WriteLine("[preview] " + images[startIndex]);
+            PreviewImages(images, startIndex);
         }
 
         // one id for this machine, kept under the local application data folder as the head keeps it in its preferences

@@ -269,11 +269,16 @@ namespace imageconvert
 		/// </summary>
 		private void lnkSite_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{
-			// On Linux the URL goes to the system's opener (xdg-utils).
+			Open("http://www.imagetool.example/");	
+		}
+
+		// On Linux a path or URL goes to the system's opener (xdg-utils), as one argument.
+		private static void Open(string target)
+		{
 			if(Environment.OSVersion.Platform == PlatformID.Unix)
-				System.Diagnostics.Process.Start("xdg-open", "http://www.imagetool.example/");
+				System.Diagnostics.Process.Start("xdg-open", "\"" + target + "\"");
 			else
-				System.Diagnostics.Process.Start("http://www.imagetool.example/");	
+				System.Diagnostics.Process.Start(target);
 		}
 
 		/// <summary>
@@ -460,13 +465,7 @@ namespace imageconvert
 		private void lstImages_DoubleClick(object sender, System.EventArgs e)
 		{
 			if(lstImages.SelectedIndex !=-1)
-			{
-				// On Linux the path goes to the system's opener (xdg-utils), as one argument.
-				if(Environment.OSVersion.Platform == PlatformID.Unix)
-					System.Diagnostics.Process.Start("xdg-open", "\"" + dFiles[lstImages.SelectedIndex].ToString() + "\"");
-				else
-					System.Diagnostics.Process.Start(dFiles[lstImages.SelectedIndex].ToString());
-			}
+				Open(dFiles[lstImages.SelectedIndex].ToString());
 
 		}
 
