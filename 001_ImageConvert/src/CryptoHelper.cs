@@ -44,12 +44,15 @@ namespace ImageConvert
         private static string Decrypt(string decryptString, byte[] deKey, byte[] deIV)
         {
             MemoryStream mStream = new MemoryStream();
-            DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
             byte[] toEncryptArray = System.Convert.FromBase64String(decryptString);
-            CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateDecryptor(deKey, deIV), CryptoStreamMode.Write);
-            cStream.Write(toEncryptArray, 0, toEncryptArray.Length);
-            cStream.FlushFinalBlock();           
-            return Encoding.UTF8.GetString(mStream.ToArray());      
+            using (DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider())
+            using (ICryptoTransform transform = dCSP.CreateDecryptor(deKey, deIV))
+            using (CryptoStream cStream = new CryptoStream(mStream, transform, CryptoStreamMode.Write))
+            {
+                cStream.Write(toEncryptArray, 0, toEncryptArray.Length);
+                cStream.FlushFinalBlock();
+                return Encoding.UTF8.GetString(mStream.ToArray());
+            }
         }
     }
 }

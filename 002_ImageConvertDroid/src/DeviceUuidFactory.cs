@@ -132,6 +132,7 @@ namespace ImageConvert.Droid
 				int len;
 				while ((len = reader.Read(cs)) > 0)
 					builder.Append(cs, 0, len);
+				reader.Close();
                 UUID uuid = UUID.FromString(EncryptUtils.DecryptDES(builder.ToString(), KEY));
 				return uuid.ToString();
 			}

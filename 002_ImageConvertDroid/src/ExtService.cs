@@ -31,7 +31,8 @@ namespace ImageConvert.Droid
             TaskCompletionSource<IList<MediaFile>> mediaPickedTcs = new TaskCompletionSource<IList<MediaFile>>();
 
             var res = await FilePicker.PickMultipleAsync(PickOptions.Images);
-            var resArr = res.ToList();
+            // A cancelled pick gives null, which gives an empty list.
+            var resArr = (res ?? Enumerable.Empty<FileResult>()).ToList();
             ObservableCollection<MediaFile> mediaFiles = new ObservableCollection<MediaFile>();
 
             for (int i = 0; i < resArr.Count; i++)
@@ -83,7 +84,7 @@ namespace ImageConvert.Droid
 
             var thumb = PathManager.TempPathFile(Path.GetFileNameWithoutExtension(res.FullPath) + "_thumb" + Path.GetExtension(res.FullPath));
             var path = res.FullPath;
-            
+            FreeImageWrapper.GenerateThumb(res.FullPath, thumb, 128);
 
             var media = new MediaFile
             {
@@ -169,17 +170,17 @@ namespace ImageConvert.Droid
                 else
                 {
                     Java.IO.File outFile = new Java.IO.File(Xamarin.Essentials.FileSystem.AppDataDirectory, dstPath);
-                    System.IO.Stream stream = context.Assets.Open(srcPath);
-                    Java.IO.FileOutputStream fileOutputStream = new Java.IO.FileOutputStream(outFile);
-                    byte[] buff = new byte[1024];
-                    int byteCount = 0;
-                    while ((byteCount = stream.Read(buff)) != 0)
+                    using (System.IO.Stream stream = context.Assets.Open(srcPath))
+                    using (System.IO.Stream fileOutputStream = System.IO.File.Create(outFile.AbsolutePath))
                     {
-                        fileOutputStream.Write(buff, 0, byteCount);
+                        byte[] buff = new byte[1024];
+                        int byteCount = 0;
+                        while ((byteCount = stream.Read(buff)) != 0)
+                        {
+                            fileOutputStream.Write(buff, 0, byteCount);
+                        }
+                        fileOutputStream.Flush();
                     }
-                    fileOutputStream.Flush();
-                    stream.Close();
-                    fileOutputStream.Close();
                 }
             }
             catch (Exception exception)
