@@ -430,10 +430,10 @@ namespace ImageConvert
             JObject ret = (JObject)JsonConvert.DeserializeObject(resStr);
             if (1 == (int)ret["status"])
             {
-                if(1 == step && null != UserInfoDelegate)
+                if(1 == step && null != userInfo)
                 {
                     userInfo["mobile"] = phoneNo;
-                    UserInfoDelegate.Invoke();
+                    UserInfoDelegate?.Invoke();
                 }
                 if (1 == step && UserDefault.Shared().ObjectForKey("loginType", "") == "account")
                 {
@@ -624,7 +624,7 @@ namespace ImageConvert
             HttpClient httpClient = await GetClient();
             MultipartFormDataContent multipartFormDataContent = new MultipartFormDataContent();
             multipartFormDataContent.Add(new ByteArrayContent(System.IO.File.ReadAllBytes(filePath)), "file", "123.png");
-            var resStr = httpClient.PostAsync(MainUrl + "User/uploadFile", multipartFormDataContent).Result.Content.ReadAsStringAsync().Result;
+            var resStr = await (await httpClient.PostAsync(MainUrl + "User/uploadFile", multipartFormDataContent)).Content.ReadAsStringAsync();
             Console.WriteLine(resStr);
             return resStr;
         }

@@ -58,8 +58,7 @@ namespace AppTests
             V<Button>("btnLogin").SendClicked();
             host.RunUntil(() => User.Shared().PhoneNo() == p1);
             Assert.Contains(AppHost.ServerLines(), l => l.EndsWith("bound to " + p1));
-            user.Navigation.PopAsync();
-            host.RunUntil(() => Ui.Top(host) == user);
+            host.RunUntil(() => Ui.Top(host) == user && host.Output.Contains("[toast success] 帐号登录成功！"));
 
             Open(host, user, "帐号");
             host.Answer("1");

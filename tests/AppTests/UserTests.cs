@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using ImageConvert;
 using ImageConvert.ViewModels;
 using ImageConvert.Views;
+using Rg.Plugins.Popup.Services;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
@@ -144,7 +145,7 @@ namespace AppTests
             Assert.Contains("[open] https://legal.example/ic/ayszc.html\n[open] https://legal.example/ic/afutk.html", host.Output);
         }
 
-        // A16: fewer than 5 characters are refused with the toast; a message with a screenshot reaches the server
+        // A16: fewer than 5 characters are refused with the toast; a network error shows the error toast; a message with a screenshot reaches the server
         [Fact]
         public void FeedbackWithAScreenshotReachesTheServer()
         {
@@ -163,6 +164,12 @@ namespace AppTests
             AppHost.Tap(Ui.All(page).OfType<Frame>().First(f => f.GestureRecognizers.Count > 0));
             host.RunUntil(() => ((FeedbackViewModel)page.BindingContext).Image1 == shot);
             page.FindByName<Editor>("txtEditor").Text = "转换后的图片打不开";
+            string mainUrl = User.MainUrl;
+            User.MainUrl = "http://127.0.0.1:1/Imageconvert/"; // the server can't be reached: the error toast, the loading closed, still on the page
+            submit.Activate();
+            host.RunUntil(() => host.Output.Contains("[toast error] 反馈提交失败！") && PopupNavigation.Instance.PopupStack.Count == 0);
+            Assert.Same(page, Ui.Top(host));
+            User.MainUrl = mainUrl;
             int feedback = Count("feedback:");
             submit.Activate();
             host.RunUntil(() => Count("feedback:") > feedback && host.Output.Contains("[toast success] 反馈提交成功！"));

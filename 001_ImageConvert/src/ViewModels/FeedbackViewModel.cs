@@ -60,6 +60,8 @@ namespace ImageConvert.ViewModels
             Utils.ShowLoading("处理中...");
 
             List<string> urls = new List<string>();
+            try
+            {
             if(Image1 != null && Image1 != "add.png")
             {
                 var data1 = (JObject)JsonConvert.DeserializeObject(await User.Shared().UploadFile(Image1));
@@ -68,6 +70,7 @@ namespace ImageConvert.ViewModels
                     var headUrl = (string)data1["urls"][0];
                     urls.Add(headUrl);
                 }
+                else throw new Exception((string)data1["msg"]);
             }
 
             if (Image2 != null && Image2 != "add.png")
@@ -78,6 +81,7 @@ namespace ImageConvert.ViewModels
                     var headUrl = (string)data2["urls"][0];
                     urls.Add(headUrl);
                 }
+                else throw new Exception((string)data2["msg"]);
             }
             if (Image3 != null && Image3 != "add.png")
             {
@@ -87,8 +91,17 @@ namespace ImageConvert.ViewModels
                     var headUrl = (string)data3["urls"][0];
                     urls.Add(headUrl);
                 }
+                else throw new Exception((string)data3["msg"]);
             }
             await User.Shared().Suggest(message, urls);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.ToString());
+                _ = Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync();
+                CrossToastPopUp.Current.ShowToastError("反馈提交失败！");
+                return;
+            }
 
             _ = Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync();
             Device.StartTimer(TimeSpan.FromSeconds(0.5), () =>

@@ -111,6 +111,7 @@ namespace ImageConvert.ViewModels
         {
             set
             {
+                isRefreshing = value;
                 OnPropertyChanged("IsRefreshing");
             }
             get

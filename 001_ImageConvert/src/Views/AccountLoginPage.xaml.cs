@@ -93,7 +93,7 @@ namespace ImageConvert.Views
         public void OnVerifyCode(object sender, EventArgs args)
         {
             string phone = entryPhone.Text;
-            Regex regex = new Regex("^[1]+\\d{10}");
+            Regex regex = new Regex("^[1]+\\d{10}$");
             if (phone == null || !regex.IsMatch(phone))
             {
                 DisplayAlert("提示", "检查输入手机号是否正确", "确定");
@@ -168,7 +168,7 @@ namespace ImageConvert.Views
                 CrossToastPopUp.Current.ShowToastError("请输入手机号！", ToastLength.Short);
                 return;
             }
-            Regex regex = new Regex("^[1]+\\d{10}");
+            Regex regex = new Regex("^[1]+\\d{10}$");
             if (!regex.IsMatch(account))
             {
                 DisplayAlert("提示", "检查输入手机号是否正确", "确定");
@@ -283,6 +283,10 @@ namespace ImageConvert.Views
                 await Utils.HideLoading(true);
                 switch (statusCode)
                 {
+                    case 1:
+                        await Navigation.PopAsync();
+                        CrossToastPopUp.Current.ShowToastSuccess("帐号登录成功！", ToastLength.Short);
+                        break;
                     case 0:
                         DisplayAlert("提示", "验证码不正确!", "确定");
                         break;
