@@ -150,7 +150,7 @@ namespace DesktopTools.Tests
             }
         }
 
-        // Convert is enabled only when a folder is chosen while images are listed.
+        // Convert is enabled only when a folder is chosen and images are listed, in either order.
         static void TestConvertEnabledOnlyWithFolderAndImages()
         {
             Png(Path.Combine(root, "a.png"));
@@ -158,12 +158,18 @@ namespace DesktopTools.Tests
             {
                 var convert = Get<Button>(form, "btnConvert");
                 Check(!convert.Enabled, "disabled at start");
-                ChooseFolder(form, root);
-                Check(!convert.Enabled, "disabled with a folder but no images");
                 AddImages(form, root, "a.png");
                 Check(!convert.Enabled, "disabled with images until a folder is chosen");
                 ChooseFolder(form, root);
                 Check(convert.Enabled, "enabled with a folder and images");
+            }
+            using (var form = Open())
+            {
+                var convert = Get<Button>(form, "btnConvert");
+                ChooseFolder(form, root);
+                Check(!convert.Enabled, "disabled with a folder but no images");
+                AddImages(form, root, "a.png");
+                Check(convert.Enabled, "enabled when images are added after the folder");
             }
         }
 

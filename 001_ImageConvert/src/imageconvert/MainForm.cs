@@ -297,6 +297,9 @@ namespace imageconvert
 						dFiles.Add(fn);
 					}
 				lstImages.EndUpdate();
+				// A folder chosen before the images were added enables Convert as well.
+				if(lstImages.Items.Count > 0 && btnTargetDir.Text != "Target Directory?")
+					btnConvert.Enabled = true;
 			}
 		}
 
@@ -350,7 +353,7 @@ namespace imageconvert
 			if(dlgFolder.ShowDialog() == DialogResult.OK)
 			{
 				btnTargetDir.Text = dlgFolder.SelectedPath;
-				// Convert is enabled only after a folder is chosen with at least one image listed.
+				// Convert is enabled once a folder is chosen and at least one image is listed, in either order.
 				if(lstImages.Items.Count > 0)
 					btnConvert.Enabled = true;
 			}
@@ -452,9 +455,12 @@ namespace imageconvert
 				// Uses the 75x75 preview box size. The thumbnail does not depend on img1, so img1
 				// can be disposed.
 				img2 = img1.GetThumbnailImage(75,75,null,System.IntPtr.Zero);
+				Image old = preview.Image;
 				preview.Image = img2;
 				preview.Refresh();
 				img1.Dispose();
+				if(old != null)
+					old.Dispose();
 			}
 			else
 				preview.Visible = false;

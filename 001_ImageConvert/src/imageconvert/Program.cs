@@ -18,7 +18,11 @@ namespace imageConvert
                 Graphics gfx = Graphics.FromImage(newImg);
                 gfx.Clear(Color.White);
                 gfx.DrawImage(img, 0, 0, img.Width, img.Height);
+                gfx.Dispose();
+                // Image.FromFile keeps the source locked until disposed; freed before the save, which may be to that same .bmp.
+                img.Dispose();
                 newImg.Save(Path.ChangeExtension(f, ".bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+                newImg.Dispose();
             }
         }
     }
