@@ -104,7 +104,7 @@ namespace ImageConvert
         {
             string DefaultFile = Path.Combine(PathManager.WebPath(), "html/default.html");
 
-            var fs = new FileStream(DefaultFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var fs = new FileStream(DefaultFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 
             FileInfo finfo = new FileInfo(DefaultFile);
             long contentLen = finfo.Length;
@@ -155,7 +155,7 @@ namespace ImageConvert
             }
             FileInfo finfo = new FileInfo(path);
             long contentLen = finfo.Length;
-            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+            using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
             ctx.Response.StatusCode = 200;
             ctx.Response.Headers["status"] = "200";
             ctx.Response.ContentType = "application/octet-stream";
@@ -234,6 +234,8 @@ namespace ImageConvert
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                ctx.Response.StatusCode = 500;
+                await ctx.Response.Send();
             }
         }
 
@@ -329,7 +331,7 @@ namespace ImageConvert
             {
                 FileInfo finfo = new FileInfo(path);
                 long contentLen = finfo.Length;
-                FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+                using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
                 ctx.Response.StatusCode = 200;
                 ctx.Response.Headers["status"] = "200";
                 ctx.Response.ContentType = "application/octet-stream";
@@ -416,7 +418,7 @@ namespace ImageConvert
                         File.Delete(localPath);
                     }
 
-                    FileStream fs = new FileStream(localPath, FileMode.CreateNew);
+                    using FileStream fs = new FileStream(localPath, FileMode.CreateNew);
                     s.CopyTo(fs);
                     fs.Flush();
                     fs.Close();

@@ -321,6 +321,7 @@ namespace ImageConvert.ViewModels
                     {
                         File.Delete(item.Path);
                     }
+                    orgItems.Remove(item);
                     CurItems.Remove(item);
                 }
                 else if (actionName == "移动")
@@ -348,7 +349,7 @@ namespace ImageConvert.ViewModels
                     {
                         return;
                     }
-                    var newPath = Path.Combine(Path.GetDirectoryName(item.Path), newName + Path.GetExtension(item.Name));
+                    var newPath = Path.Combine(Path.GetDirectoryName(item.Path), newName + (item.IsDir ? "" : Path.GetExtension(item.Name)));
                     if (item.IsDir)
                     {
                         Directory.Move(item.Path, newPath);
@@ -374,6 +375,7 @@ namespace ImageConvert.ViewModels
             catch (Exception e)
             {
                 System.Console.WriteLine(e.ToString());
+                CrossToastPopUp.Current.ShowToastError("操作失败!");
             }
         }
 

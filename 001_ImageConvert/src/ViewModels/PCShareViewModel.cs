@@ -29,6 +29,9 @@ namespace ImageConvert.ViewModels
         public double BorderRadius => Device.RuntimePlatform == "iOS" ? 8 : 20;
 
         private string tipMsg = "";
+        // the handlers of the last share page, removed when the page is opened again
+        static Action<FileItem, String> itemAdded;
+        static Action<string, String> itemRemoved;
         public PCShareViewModel()
         {
             Directory.Delete(PathManager.SharePath(), true);
@@ -43,7 +46,8 @@ namespace ImageConvert.ViewModels
             string ip = FileServer.GetLocalIp();
             TipMsg = "电脑浏览器输入：http://" + ip + ":8080 开始互传文件";
 
-            FileServer.FileItemAddedDelegate += (FileItem fi, String path) =>
+            FileServer.FileItemAddedDelegate -= itemAdded;
+            FileServer.FileItemAddedDelegate += itemAdded = (FileItem fi, String path) =>
             {
                 FileItems.Add(fi);
             };
@@ -63,7 +67,8 @@ namespace ImageConvert.ViewModels
                 ext.PreviewImages(Preurls.ToArray(), FileItems.IndexOf(fi));
             });
 
-            FileServer.FileItemRemovedDelegate += (string fullPath, String path) =>
+            FileServer.FileItemRemovedDelegate -= itemRemoved;
+            FileServer.FileItemRemovedDelegate += itemRemoved = (string fullPath, String path) =>
             {
                 FileItem delItem = null;
                 foreach (var fi in FileItems) {
