@@ -34,6 +34,7 @@ namespace ImageConvert
                     if (result != 0)
                     {
                         Console.WriteLine("GenerateThumb error : " + filePath);
+                        return "";
                     }else
                     {
                         Console.WriteLine("GenerateThumb success : " + filePath);
@@ -85,6 +86,12 @@ namespace ImageConvert
                         width = size;
                         height = (size / f * height);
                     }
+                    else
+                    {
+                        float f = height;
+                        height = size;
+                        width = (size / f * width);
+                    }
                 }
                 svg = new SkiaSharp.Extended.Svg.SKSvg(new SkiaSharp.SKSize(width, height));
                 svg.Load(inFile);
@@ -97,7 +104,7 @@ namespace ImageConvert
                     canvas.Save();
                     using (var snap = SkiaSharp.SKImage.FromBitmap(bmp))
                     using (var data = snap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
-                    using (var stream = File.OpenWrite(tempFile))
+                    using (var stream = File.Create(tempFile))
                         data.SaveTo(stream);
 
                     if (outFile.ToLower().EndsWith(".png"))

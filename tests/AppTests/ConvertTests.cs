@@ -196,7 +196,7 @@ namespace AppTests
             Assert.All(files, f => Assert.NotNull(SKBitmap.Decode(f.Thumb)));
         }
 
-        // A7: every <img src> of the prompted page is downloaded (absolute and "//" sources; a missing one is skipped)
+        // A7: every <img src> of the prompted page is downloaded (absolute, "//" and relative sources; a missing one is skipped); the converter's 网页提取 too
         [Fact]
         public void WebPageImagesAreDownloaded()
         {
@@ -204,12 +204,16 @@ namespace AppTests
             var png = File.ReadAllBytes(Image(Path.Combine(host.Home, "pics", "a7.png")));
             var one = Serve("/a7/1.png", "image/png", png);
             var two = Serve("/a7/2.png", "image/webp", File.ReadAllBytes(Image(Path.Combine(host.Home, "pics", "a7.webp"))));
-            var html = "<html><body><img src=\"" + one + "\"><p><IMG alt='x' src='" + two.Replace("http:", "") + "' /><img src=\"" + web + "gone.png\"></body></html>";
-            host.Answer(Serve("/a7.html", "text/html", Encoding.UTF8.GetBytes(html)));
+            Serve("/a7/3.png", "image/png", png);
+            var html = "<html><body><img src=\"" + one + "\"><p><IMG alt='x' src='" + two.Replace("http:", "") + "' /><img src=\"" + web + "gone.png\"><img src=\"3.png\"></body></html>";
+            var page = Serve("/a7/p.html", "text/html", Encoding.UTF8.GetBytes(html));
+            host.Answer(page);
             Tile(host, "网页提取");
-            var files = Converter(host, 2);
-            Assert.Equal(new[] { ".png", ".webp" }, files.Select(f => Path.GetExtension(f.Path)));
+            var files = Converter(host, 3);
+            Assert.Equal(new[] { ".png", ".webp", ".png" }, files.Select(f => Path.GetExtension(f.Path)));
             Assert.All(files, f => Assert.NotNull(SKBitmap.Decode(f.Path)));
+            AddItem(host, "网页提取", page);
+            Assert.All(Converter(host, 6).Skip(3), f => Assert.NotNull(SKBitmap.Decode(f.Path)));
         }
 
         // A8: add through each action-sheet choice (the album's pick cancelled), drag to reorder, delete, preview, no type -> alert, 转换 into the save folder
@@ -347,6 +351,21 @@ namespace AppTests
             Convert(host, "GIF");
             Assert.Equal(3, SKCodec.Create(Directory.GetFiles(PathManager.SavePath(), "*.gif").Single()).FrameCount);
             Assert.True(File.Exists(files[0].Path));
+        }
+
+        // a source that fails to convert gives the error toast, not the done toast
+        [Fact]
+        public void FailedSourceIsReported()
+        {
+            using var host = Start();
+            var bad = Path.Combine(host.Home, "pics", "bad.svg");
+            File.WriteAllText(bad, "not an image");
+            host.Answer(bad);
+            Tile(host, "本机文件");
+            Converter(host, 1);
+            Convert(host, "PNG", false);
+            host.RunUntil(() => host.Output.Contains("[toast"));
+            Assert.Contains("[toast error] 处理出错！", host.Output);
         }
 
         // an SVG source is rendered (its thumbnail too) and written in the chosen type

@@ -221,6 +221,7 @@ namespace ImageConvert.ViewModels
                 }
 
                 var count = 0;
+                var failed = false;
                 var items = new List<string>();
                 foreach (var file in files)
                 {
@@ -284,6 +285,10 @@ namespace ImageConvert.ViewModels
                                         }
                                         Console.WriteLine("Convert Ok!!!");
                                     }
+                                    else
+                                    {
+                                        failed = true;
+                                    }
                                 }
                             }
                             else {
@@ -334,6 +339,7 @@ namespace ImageConvert.ViewModels
                     }
                     catch (Exception e) {
                         Console.WriteLine(e.ToString());
+                        failed = true;
                     }
 
                     count++;
@@ -367,7 +373,14 @@ namespace ImageConvert.ViewModels
                             await Utils.HideLoading(true);
 
                             var toaster = CrossToastPopUp.Current;
-                            toaster.ShowToastSuccess("处理完成！");
+                            if (failed)
+                            {
+                                toaster.ShowToastError("处理出错！");
+                            }
+                            else
+                            {
+                                toaster.ShowToastSuccess("处理完成！");
+                            }
                         });
                     }
                     else
@@ -535,17 +548,17 @@ namespace ImageConvert.ViewModels
                 {
                     return;
                 }
-                var html = GetHtmlFromUrl(url);
+                var html = await GetHtmlFromUrl(url);
 
                 
 
                 foreach (var imgUrl in GetImgsFromHtml(html)) {
-                    var imgUrlProt = imgUrl;
+                    var imgUrlProt = Uri.TryCreate(new Uri(url), imgUrl, out Uri abs) ? abs.AbsoluteUri : imgUrl;
 
                     if (imgUrl.StartsWith("//")) {
                         imgUrlProt = "http:"+imgUrl;
                     }
-                    WebClient client = new WebClient();
+                    using WebClient client = new WebClient();
                     client.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
                     string md5 = ThumbManager.md5(imgUrlProt);
                     md5 = md5.Replace("-", "");
@@ -596,7 +609,7 @@ namespace ImageConvert.ViewModels
             return extension;
         }
 
-        private string GetHtmlFromUrl(String webUrl)
+        private async Task<string> GetHtmlFromUrl(String webUrl)
         {
             //声明WebClient
 
@@ -615,7 +628,7 @@ namespace ImageConvert.ViewModels
 
                 wc.Credentials = CredentialCache.DefaultCredentials;
 
-                strByte = wc.DownloadData(webUrl);
+                strByte = await wc.DownloadDataTaskAsync(webUrl);
 
                 readStr = System.Text.Encoding.Default.GetString(strByte);
 
@@ -630,7 +643,7 @@ namespace ImageConvert.ViewModels
                 //显示异常信息
 
                 Console.WriteLine(We.Message.ToString());
-                return "";
+                throw;
             }
         }
 

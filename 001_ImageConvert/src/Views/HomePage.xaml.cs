@@ -222,19 +222,19 @@ namespace ImageConvert.Views
                 }
 
                 Utils.ShowLoading("处理中...", false);
-                string webHtmlString = GetHtmlFromUrl(result);
+                string webHtmlString = await GetHtmlFromUrl(result);
                 string[] allUrl = GetImgsFromHtml(webHtmlString);
 
                 List<MediaFile> mediaFiles = new List<MediaFile>();
                 foreach (string siteUrl in allUrl)
                 {
-                    string tmpSiteUrl = siteUrl;
+                    string tmpSiteUrl = Uri.TryCreate(new Uri(result), siteUrl, out Uri abs) ? abs.AbsoluteUri : siteUrl;
                     if (siteUrl.StartsWith("//"))
                     {
                         tmpSiteUrl = "http:" + siteUrl;
                     }
 
-                    WebClient client = new WebClient();
+                    using WebClient client = new WebClient();
                     client.Credentials = CredentialCache.DefaultNetworkCredentials;
                     string md5 = ThumbManager.md5(tmpSiteUrl);
                     md5 = md5.Replace("-", "");
@@ -273,6 +273,7 @@ namespace ImageConvert.Views
             }
             catch (Exception e)
             {
+                await Utils.HideLoading(false);
                 Plugin.Toast.CrossToastPopUp.Current.ShowToastError("下载出错！", Plugin.Toast.Abstractions.ToastLength.Short);
                 Console.WriteLine(e.ToString());
             }
@@ -289,13 +290,13 @@ namespace ImageConvert.Views
             return suffix;
         }
 
-        private string GetHtmlFromUrl(string webUrl)
+        private async System.Threading.Tasks.Task<string> GetHtmlFromUrl(string webUrl)
         {
             try
             {
                 WebClient client = new WebClient();
                 client.Credentials = CredentialCache.DefaultCredentials;
-                Byte[] pageData = client.DownloadData(webUrl);
+                Byte[] pageData = await client.DownloadDataTaskAsync(webUrl);
                 string pageHtml = Encoding.Default.GetString(pageData);
                 Console.WriteLine(pageHtml);
                 return pageHtml;
@@ -303,7 +304,7 @@ namespace ImageConvert.Views
             catch (WebException webEx)
             {
                 Console.WriteLine(webEx.Message.ToString());
-                return "";
+                throw;
             }
         }
 
