@@ -535,6 +535,7 @@ namespace ImageConvert
             Console.WriteLine(resStr);
             JObject ret = (JObject)JsonConvert.DeserializeObject(resStr);
             int retCode = (int)ret["status"];
+            if (retCode != 1) throw new Exception((string)ret["msg"]);
         }
 
         /// <summary>

@@ -243,6 +243,10 @@ namespace ImageConvert.ViewModels
                                     if (File.Exists(finalPath)) {
                                         items.Add(finalPath);
                                     }
+                                    else
+                                    {
+                                        failed = true;
+                                    }
                                 }
                                 else if (file.Path.ToLower().EndsWith(".gif"))
                                 {
@@ -259,6 +263,10 @@ namespace ImageConvert.ViewModels
                                     Directory.CreateDirectory(exPath);
                            
                                     int wi = FreeImage.FreeImageWrapper.ConvertGifToImages(file.Path,exPath, Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
+                                    if (wi == 0)
+                                    {
+                                        failed = true;
+                                    }
 
                                     for (int i = 0; i < wi; i++) {
                                         var opath = Path.Combine(exPath, Path.GetFileNameWithoutExtension(file.Path)+ "-" + i.ToString()+"." + ext);
@@ -310,6 +318,10 @@ namespace ImageConvert.ViewModels
                                     Directory.CreateDirectory(exPath);
 
                                     int wi = FreeImage.FreeImageWrapper.ConvertGifToImages(file.Path, exPath,Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
+                                    if (wi == 0)
+                                    {
+                                        failed = true;
+                                    }
 
                                     for (int i = 0; i < wi; i++)
                                     {
@@ -357,7 +369,10 @@ namespace ImageConvert.ViewModels
                                 widthLimit = 240;
                                 heightLimit = 240;
                             }
-                            FreeImage.FreeImageWrapper.ConvertImagesToGif(inputs, items.Count, exNamePath,icp.GetGifFps(),widthLimit, heightLimit);
+                            if (FreeImage.FreeImageWrapper.ConvertImagesToGif(inputs, items.Count, exNamePath,icp.GetGifFps(),widthLimit, heightLimit) != 0)
+                            {
+                                failed = true;
+                            }
 
                             StringBuilder sb = new StringBuilder();
                             FreeImage.FreeImageWrapper.GetErrorMsg(sb);
