@@ -24,8 +24,24 @@ namespace DesktopTools.Tests
                 Form dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
                 if (dlg == null)
                     return;
+                // Mono's file dialog makes its thumbnails on a thread that calls Invoke while it holds a lock that
+                // closing the dialog takes, so an answer at that moment deadlocks: answer while the lock is free, and
+                // hold it until the answer is done.
+                ListView view = dlg.Controls.OfType<ListView>().FirstOrDefault(v => v.GetType().Name == "MWFFileView");
+                object thumbs = view == null ? null : Get<object>(view, "thumbCreator");
+                object busy = thumbs == null ? null : Get<object>(thumbs, "lockobject");
+                if (busy != null && !System.Threading.Monitor.TryEnter(busy))
+                    return;
                 answerer.Stop();
-                answer(dlg);
+                try
+                {
+                    answer(dlg);
+                }
+                finally
+                {
+                    if (busy != null)
+                        System.Threading.Monitor.Exit(busy);
+                }
             };
             int passed = 0, failed = 0;
             foreach (MethodInfo t in typeof(Program).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).Where(m => m.Name.StartsWith("Test")))
