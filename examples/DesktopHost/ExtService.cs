@@ -1,4 +1,4 @@
-// Stand-in for the Android head's ExtService (002_ImageConvertDroid/src/ExtService.cs): album picks go through
+// Stand-in for the Android head's ExtService (ImageConvert.Droid/ExtService.cs): album picks go through
 // Xamarin.Essentials' FilePicker (on this host a line of paths), previews, links and the app store are printed,
 // the device id is kept in a file, and the store has nothing to restore.
 using System;

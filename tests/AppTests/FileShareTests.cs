@@ -29,7 +29,7 @@ namespace AppTests
 
         public FileShareTests()
         {
-            Directory.SetCurrentDirectory(Path.Combine(Here(), "../../002_ImageConvertDroid/src/Assets"));
+            Directory.SetCurrentDirectory(Path.Combine(Here(), "../../ImageConvert.Droid/Assets"));
         }
 
         static string Here([CallerFilePath] string file = "")
