@@ -33,7 +33,7 @@ namespace AppTests
             host.RunUntil(() => Ui.Top(host) != top);
         }
 
-        // A13: 帐号登录 with an unregistered phone binds it to the guest account by a code (wrong code refused, countdown runs);
+        // 帐号登录 with an unregistered phone binds it to the guest account by a code (wrong code refused, countdown runs);
         // then 绑定手机 changes the phone: an unregistered old phone is refused, the old phone's code, then the new phone's;
         // AccountPage shows the new phone, and a restart logs the account in with it on this device
         [Fact]
@@ -89,7 +89,7 @@ namespace AppTests
             Assert.Contains(AppHost.ServerLines(), l => l.StartsWith("login phone " + p2));
         }
 
-        // A13: 其他帐号登录 with an unregistered phone registers it (注册新号); a new device then logs in with a code, a wrong code refused
+        // 其他帐号登录 with an unregistered phone registers it (注册新号); a new device then logs in with a code, a wrong code refused
         [Fact]
         public void OtherPhoneRegistersAndLogsInWithACode()
         {
@@ -129,7 +129,7 @@ namespace AppTests
             Assert.Contains(AppHost.ServerLines(), l => l.StartsWith("account created for " + p));
         }
 
-        // A14 and IsDev: a server (state in test code) whose config has dis 0 and newVer 1, two phone accounts trusted on this device.
+        // IsDev: a server (state in test code) whose config has dis 0 and newVer 1, two phone accounts trusted on this device.
         // With the local setting dis 1 the app is not in dev mode: nickname, sex and avatar change (取消 changes nothing),
         // 退出帐号 logs the device in, and so does the next start.
         // Without it the app is in dev mode: no VIP rows, 关于 offers the new version, 注销帐号 deletes the account.

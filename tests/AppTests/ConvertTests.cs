@@ -17,7 +17,7 @@ using Xunit;
 
 namespace AppTests
 {
-    // A2, A4, A5, A7 (Home's sources) and A8 (ImageConvertPage): the VIP gate, GIF frames, GIF assembly (SVG and downloaded sources too), an SVG source
+    // Home's sources and ImageConvertPage: the VIP gate, GIF frames, GIF assembly (SVG and downloaded sources too), an SVG source
     public class ConvertTests
     {
         static readonly Dictionary<string, (string, byte[])> served = new Dictionary<string, (string, byte[])>();
@@ -149,7 +149,7 @@ namespace AppTests
 
         static string Save(string name) => PathManager.SavePathFile(name);
 
-        // A2: the album's picks (a line of paths on this host) open the converter, with their thumbnails
+        // the album's picks (a line of paths on this host) open the converter, with their thumbnails
         [Fact]
         public void AlbumOpensTheConverter()
         {
@@ -161,7 +161,7 @@ namespace AppTests
             Assert.All(files, f => Assert.NotNull(SKBitmap.Decode(f.Thumb)));
         }
 
-        // A4: the image at the prompted URL is downloaded and named by its content type; another type: the error toast
+        // the image at the prompted URL is downloaded and named by its content type; another type: the error toast
         [Fact]
         public void WebImageIsDownloaded()
         {
@@ -178,7 +178,7 @@ namespace AppTests
             Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(file.Path).EncodedFormat);
         }
 
-        // A5: 本机文件 keeps the readable image types, with thumbnails; no image among them: the toast
+        // 本机文件 keeps the readable image types, with thumbnails; no image among them: the toast
         [Fact]
         public void DeviceFilesKeepImages()
         {
@@ -196,7 +196,7 @@ namespace AppTests
             Assert.All(files, f => Assert.NotNull(SKBitmap.Decode(f.Thumb)));
         }
 
-        // A7: every <img src> of the prompted page is downloaded (absolute, "//" and relative sources; a missing one is skipped); the converter's 网页提取 too
+        // every <img src> of the prompted page is downloaded (absolute, "//" and relative sources; a missing one is skipped); the converter's 网页提取 too
         [Fact]
         public void WebPageImagesAreDownloaded()
         {
@@ -216,7 +216,7 @@ namespace AppTests
             Assert.All(Converter(host, 6).Skip(3), f => Assert.NotNull(SKBitmap.Decode(f.Path)));
         }
 
-        // A8: add through each action-sheet choice (the album's pick cancelled), drag to reorder, delete, preview, no type -> alert, 转换 into the save folder
+        // add through each action-sheet choice (the album's pick cancelled), drag to reorder, delete, preview, no type -> alert, 转换 into the save folder
         [Fact]
         public void ConverterAddsOrdersAndConverts()
         {

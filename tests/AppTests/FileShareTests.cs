@@ -17,7 +17,7 @@ using Xunit;
 
 namespace AppTests
 {
-    // A6, A9's toolbar server and A11: FileServer started by the app's own taps and used over HTTP as a PC browser
+    // 电脑传送, 文件库's toolbar server and the routes: FileServer started by the app's own taps and used over HTTP as a PC browser
     // uses it. On this host IExtService.HtmlPath() is "", so the tests run in the Android head's Assets, where
     // FileServer finds html/default.html.
     public class FileShareTests : IDisposable
@@ -120,7 +120,7 @@ namespace AppTests
             return new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
         }
 
-        // A6: 电脑传送 empties the share folder and serves it; browser uploads and deletes show in the page's list,
+        // 电脑传送 empties the share folder and serves it; browser uploads and deletes show in the page's list,
         // the page's delete removes the file; 完成 opens ImageConvertPage with the files and stops the server
         [Fact]
         public void PcShareListsUploadsAndOpensConverter()
@@ -153,7 +153,7 @@ namespace AppTests
             Assert.Throws<AggregateException>(() => Get("/dir/-"));
         }
 
-        // A9: FilesPage's send button (after a visit without the server) serves the save folder; leaving the page stops
+        // FilesPage's send button (after a visit without the server) serves the save folder; leaving the page stops
         // the server, coming back restarts it; uploads appear in the listed folder
         [Fact]
         public void FilesSendButtonServesTheSaveFolder()
@@ -176,7 +176,7 @@ namespace AppTests
             Assert.Equal(new[] { "a.png", "b.gif" }, vm.CurItems.Select(f => f.Name).OrderBy(n => n));
         }
 
-        // A11: the default page, then list, make a folder, open it, upload two images in one request, rename one,
+        // the default page, then list, make a folder, open it, upload two images in one request, rename one,
         // download it byte for byte, delete one, go up
         [Fact]
         public void BrowserManagesTheServedFolder()

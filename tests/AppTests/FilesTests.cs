@@ -11,7 +11,7 @@ using static AppTests.ConvertTests;
 
 namespace AppTests
 {
-    // A3 (文件库 pick mode), A9 (文件库 browse), A10 (FoldersPage moves)
+    // 文件库 pick mode, 文件库 browse, FoldersPage moves
     public class FilesTests
     {
         static string Save(string name) => PathManager.SavePathFile(name);
@@ -29,7 +29,7 @@ namespace AppTests
             Vm(host).MoreTapped.Execute(Item(host, name));
         }
 
-        // A3: 文件库 in pick mode: the ticked files (not folders) go to the converter with 使用
+        // 文件库 in pick mode: the ticked files (not folders) go to the converter with 使用
         [Fact]
         public void PickModeUsesTheTickedFiles()
         {
@@ -47,7 +47,7 @@ namespace AppTests
             Assert.Equal(new[] { Save("p.png"), Save("q.jpg") }, Converter(host, 2).Select(f => f.Path).OrderBy(p => p));
         }
 
-        // A9: the save folder listed with thumbnails, sorted, searched (a sort keeps the search, clearing it shows every row),
+        // the save folder listed with thumbnails, sorted, searched (a sort keeps the search, clearing it shows every row),
         // new folder (with its more button), into it and back, preview, more actions (rename of a file without extension too)
         [Fact]
         public void LibraryBrowsesAndActs()
@@ -108,7 +108,7 @@ namespace AppTests
             Assert.Equal(Save("d.png"), Converter(host, 1)[0].Path);
         }
 
-        // A10: a folder and a file moved into another folder; a file of the same name there: asked, kept or overwritten;
+        // a folder and a file moved into another folder; a file of the same name there: asked, kept or overwritten;
         // moving sub/sub, the move page opens at /sub and goes up from /sub/d1/sub to /sub/d1; the library's parent button
         // goes from /sub/sub to /sub
         [Fact]

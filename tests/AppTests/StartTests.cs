@@ -13,7 +13,7 @@ namespace AppTests
             return AppHost.ServerLines().Count(l => l.StartsWith("login device"));
         }
 
-        // A1: App's MainPage is the AppShell with the three tabs; HomeViewModel gets the config and logs the device in
+        // App's MainPage is the AppShell with the three tabs; HomeViewModel gets the config and logs the device in
         [Fact]
         public void StartShowsTheTabsAndLogsIn()
         {

@@ -85,7 +85,7 @@ namespace AppTests
     {
         static int Count(string start) => AppHost.ServerLines().Count(l => l.StartsWith(start));
 
-        // A12: the header tap logs in again; 关于 shows the version (the other rows' pages: the store, feedback and account tests)
+        // the header tap logs in again; 关于 shows the version (the other rows' pages: the store, feedback and account tests)
         [Fact]
         public void UserPageLogsInAndOpensItsPages()
         {
@@ -104,7 +104,7 @@ namespace AppTests
             host.RunUntil(() => host.Output.Contains("[alert] 提示: 当前版本：1.3"));
         }
 
-        // A12 refresh, VIP expiry: a paid account (server state in test code) is VIP until its end passes; the pull to refresh shows it ended
+        // Refresh, VIP expiry: a paid account (server state in test code) is VIP until its end passes; the pull to refresh shows it ended
         [Fact]
         public void VipEndsAndTheRefreshShowsIt()
         {
@@ -120,7 +120,7 @@ namespace AppTests
             host.RunUntil(() => Ui.Value(page, "会员到期时间") == "非VIP");
         }
 
-        // A15: product texts from the config; a pay attempt ends unpaid with the failure toast; the links reach OpenUrl
+        // product texts from the config; a pay attempt ends unpaid with the failure toast; the links reach OpenUrl
         [Fact]
         public void StoreShowsProductsAndPaymentStaysUnpaid()
         {
@@ -145,7 +145,7 @@ namespace AppTests
             Assert.Contains("[open] https://legal.example/ic/ayszc.html\n[open] https://legal.example/ic/afutk.html", host.Output);
         }
 
-        // A16: fewer than 5 characters are refused with the toast; a network error shows the error toast; a message with a screenshot reaches the server
+        // fewer than 5 characters are refused with the toast; a network error shows the error toast; a message with a screenshot reaches the server
         [Fact]
         public void FeedbackWithAScreenshotReachesTheServer()
         {
@@ -180,7 +180,7 @@ namespace AppTests
             Assert.IsType<UserPage>(Ui.Top(host));
         }
 
-        // A17: the plain JSON settings file is re-saved encrypted; a pay result that came before the login is kept there,
+        // the plain JSON settings file is re-saved encrypted; a pay result that came before the login is kept there,
         // and after a restart (settings read back decrypted) it is checked with the server once logged in
         [Fact]
         public void SettingsSurviveARestartEncryptedAndPendingOrdersAreChecked()
@@ -201,7 +201,7 @@ namespace AppTests
             }
         }
 
-        // A12 restore, A17: 恢复购买 ends in 恢复失败 (the store has nothing to restore); then the platform's pay callbacks
+        // 恢复购买 ends in 恢复失败 (the store has nothing to restore); then the platform's pay callbacks
         // show their messages; a payCheck goes to the server and stays unpaid
         [Fact]
         public void PaymentCallbacksAfterRestore()

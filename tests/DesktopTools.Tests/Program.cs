@@ -69,9 +69,9 @@ namespace DesktopTools.Tests
             return failed == 0 ? 0 : 1;
         }
 
-        // W1: three images (one a GIF) added through Add Image(s), a folder chosen, JPEG chosen, Convert -> all files in
+        // three images (one a GIF) added through Add Image(s), a folder chosen, JPEG chosen, Convert -> all files in
         // that folder; the GIF converted to BMP and TIFF keeps its picture.
-        static void TestW1ConvertsListedImagesIntoChosenFolder()
+        static void TestConvertsListedImagesIntoChosenFolder()
         {
             string src = Dir("src"), outDir = Dir("out");
             Png(Path.Combine(src, "a.png"));
@@ -106,8 +106,8 @@ namespace DesktopTools.Tests
             }
         }
 
-        // C1: imageConvert <dir> *.png (and *.gif) writes <name>.bmp beside each image, transparent pixels drawn white.
-        static void TestC1WritesBmpOnWhite()
+        // imageConvert <dir> *.png (and *.gif) writes <name>.bmp beside each image, transparent pixels drawn white.
+        static void TestCliWritesBmpOnWhite()
         {
             string png = Path.Combine(root, "t.png");
             Png(png);
