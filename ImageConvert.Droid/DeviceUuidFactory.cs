@@ -119,12 +119,12 @@ namespace ImageConvert.Droid
                 string rootLocal = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
                 File root = new File(rootLocal);
-				File muiscInFile = new File(root, DEVICE_UUID_FILE_NAME);
-				if (!root.Exists() || !muiscInFile.Exists())
+				File uuidFile = new File(root, DEVICE_UUID_FILE_NAME);
+				if (!root.Exists() || !uuidFile.Exists())
 				{
 					return null;
 				}
-                FileReader reader = new FileReader(muiscInFile);
+                FileReader reader = new FileReader(uuidFile);
 				Java.Lang.StringBuilder builder = new Java.Lang.StringBuilder();
 
                 // Reads up to 100 chars at a time until Read returns -1.
@@ -147,15 +147,15 @@ namespace ImageConvert.Droid
             System.String rootLocal = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
             File root = new Java.IO.File(rootLocal);
 
-            File muiscInFile = new File(root, DEVICE_UUID_FILE_NAME);
+            File uuidFile = new File(root, DEVICE_UUID_FILE_NAME);
 			// An existing file is never overwritten, so the first id written there stays.
-			if (muiscInFile != null && !muiscInFile.Exists())
+			if (uuidFile != null && !uuidFile.Exists())
 			{
 
 				try
 				{
 					// OpenOrCreate on a file just checked not to exist creates it.
-					OutputStreamWriter writer = new OutputStreamWriter(new System.IO.FileStream(muiscInFile.AbsolutePath, System.IO.FileMode.OpenOrCreate), "utf-8");
+					OutputStreamWriter writer = new OutputStreamWriter(new System.IO.FileStream(uuidFile.AbsolutePath, System.IO.FileMode.OpenOrCreate), "utf-8");
 					try
 					{
 						writer.Write(uuid);

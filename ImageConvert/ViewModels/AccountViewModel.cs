@@ -95,61 +95,61 @@ namespace ImageConvert.ViewModels
         public void LoadAccountInfo()
         {
             var datas = new ObservableCollection<GroupedKeyValueModel>();
-            var key = new GroupedKeyValueModel();
-            key.ShortName = "";
-            key.LongName = "";
+            var group = new GroupedKeyValueModel();
+            group.ShortName = "";
+            group.LongName = "";
 
             var model = new KeyValueModel();
             model.KeyStr = "帐号ID";
             model.ValueStr = UserId;
-            key.Add(model);
+            group.Add(model);
 
-            datas.Add(key);
+            datas.Add(group);
 
-            key = new GroupedKeyValueModel();
-            key.ShortName = "";
-            key.LongName = "";
+            group = new GroupedKeyValueModel();
+            group.ShortName = "";
+            group.LongName = "";
 
             model = new KeyValueModel();
             model.KeyStr = "绑定手机";
             model.ValueStr = PhoneNo;
-            key.Add(model);
+            group.Add(model);
 
             model = new KeyValueModel();
             model.KeyStr = "其他帐号登录";
             model.ValueStr = "";
-            key.Add(model);
+            group.Add(model);
 
-            datas.Add(key);
+            datas.Add(group);
 
-            key = new GroupedKeyValueModel();
-            key.ShortName = "";
-            key.LongName = "";
+            group = new GroupedKeyValueModel();
+            group.ShortName = "";
+            group.LongName = "";
 
             model = new KeyValueModel();
             model.KeyStr = "头像";
             model.ValueStr = HeaderUrl;
             model.IsImageVisible = true;
             model.IsValueVisible = false;
-            key.Add(model);
+            group.Add(model);
 
             model = new KeyValueModel();
             model.KeyStr = "昵称";
             model.ValueStr = UserName;
-            key.Add(model);
+            group.Add(model);
 
             model = new KeyValueModel();
             model.KeyStr = "性别";
             model.ValueStr = UserSex;
-            key.Add(model);
+            group.Add(model);
 
-            datas.Add(key);
+            datas.Add(group);
 
             if(UserDefault.Shared().ObjectForKey("loginType", "") == "account")
             {
-                key = new GroupedKeyValueModel();
-                key.ShortName = "";
-                key.LongName = "";
+                group = new GroupedKeyValueModel();
+                group.ShortName = "";
+                group.LongName = "";
 
                 model = new KeyValueModel();
                 model.KeyStr = "退出帐号";
@@ -158,15 +158,15 @@ namespace ImageConvert.ViewModels
                 model.KeyHoriOptions = LayoutOptions.CenterAndExpand;
                 model.KeyColor = Color.LightYellow;
                 model.IsImageVisible = false;
-                key.Add(model);
+                group.Add(model);
 
-                datas.Add(key);
+                datas.Add(group);
 
                 if (User.Shared().IsDev())
                 {
-                    key = new GroupedKeyValueModel();
-                    key.ShortName = "";
-                    key.LongName = "";
+                    group = new GroupedKeyValueModel();
+                    group.ShortName = "";
+                    group.LongName = "";
 
                     model = new KeyValueModel();
                     model.KeyStr = "注销帐号";
@@ -175,9 +175,9 @@ namespace ImageConvert.ViewModels
                     model.KeyHoriOptions = LayoutOptions.CenterAndExpand;
                     model.KeyColor = Color.OrangeRed;
                     model.IsImageVisible = false;
-                    key.Add(model);
+                    group.Add(model);
 
-                    datas.Add(key);
+                    datas.Add(group);
                 }
             }
 

@@ -72,12 +72,12 @@ namespace ImageConvert.ViewModels
 
         public ImageConvertViewModel()
         {
-            var ifORs = ThumbManager.ImageTypesWrittingSupport();
+            var writableTypes = ThumbManager.ImageTypesWrittingSupport();
             var its = new List<ImageTypeItem>();
             Color color = Color.Gray;
             Color FgColor = Color.FromHex("#FF1e1e21");
 
-            foreach (var ext in ifORs) 
+            foreach (var ext in writableTypes) 
             {
                 its.Add(new ImageTypeItem { TypeName=ext, OlClr = color,FgClr = FgColor});
             }
@@ -262,13 +262,13 @@ namespace ImageConvert.ViewModels
                                     }
                                     Directory.CreateDirectory(exPath);
                            
-                                    int wi = FreeImage.FreeImageWrapper.ConvertGifToImages(file.Path,exPath, Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
-                                    if (wi == 0)
+                                    int frameCount = FreeImage.FreeImageWrapper.ConvertGifToImages(file.Path,exPath, Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
+                                    if (frameCount == 0)
                                     {
                                         failed = true;
                                     }
 
-                                    for (int i = 0; i < wi; i++) {
+                                    for (int i = 0; i < frameCount; i++) {
                                         var opath = Path.Combine(exPath, Path.GetFileNameWithoutExtension(file.Path)+ "-" + i.ToString()+"." + ext);
 
                                         if (File.Exists(opath)) { 
@@ -317,13 +317,13 @@ namespace ImageConvert.ViewModels
                                     }
                                     Directory.CreateDirectory(exPath);
 
-                                    int wi = FreeImage.FreeImageWrapper.ConvertGifToImages(file.Path, exPath,Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
-                                    if (wi == 0)
+                                    int frameCount = FreeImage.FreeImageWrapper.ConvertGifToImages(file.Path, exPath,Path.GetFileNameWithoutExtension(file.Path) + "." + ext);
+                                    if (frameCount == 0)
                                     {
                                         failed = true;
                                     }
 
-                                    for (int i = 0; i < wi; i++)
+                                    for (int i = 0; i < frameCount; i++)
                                     {
                                         var opath = Path.Combine(exPath, Path.GetFileNameWithoutExtension(file.Path) + "-" + i.ToString() + "." + ext);
 
@@ -384,7 +384,7 @@ namespace ImageConvert.ViewModels
                         }
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
-                            pp.SetProgress((float)count / (float)files.Length);
+                            pp.SetProgress((float)count / files.Length);
                             await Utils.HideLoading(true);
 
                             var toaster = CrossToastPopUp.Current;
@@ -402,7 +402,7 @@ namespace ImageConvert.ViewModels
                     {
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
-                            pp.SetProgress((float)count / (float)files.Length);
+                            pp.SetProgress((float)count / files.Length);
 
                         });
 
@@ -452,7 +452,7 @@ namespace ImageConvert.ViewModels
         {
             FilesPage fp = new FilesPage(false);
            
-            ((NavigableElement)Shell.Current.CurrentPage).Navigation.PushAsync(fp);
+            Shell.Current.CurrentPage.Navigation.PushAsync(fp);
             fp.SelectedEvent += (List<FileItem> fileItems) =>
             {
                 foreach (var item in fileItems)

@@ -98,8 +98,8 @@ namespace ImageConvert.ViewModels
                     Type = MediaFileType.Image,
                 });
             }
-            await ((NavigableElement)Shell.Current.CurrentPage).Navigation.PopAsync();
-            ((NavigableElement)Shell.Current.CurrentPage).Navigation.PushAsync(new ImageConvert.Views.ImageConvertPage(mfs));
+            await Shell.Current.CurrentPage.Navigation.PopAsync();
+            Shell.Current.CurrentPage.Navigation.PushAsync(new ImageConvert.Views.ImageConvertPage(mfs));
         }
 
 

@@ -235,8 +235,7 @@ namespace ImageConvert.ViewModels
             if (User.Shared().appCfg == null)
             {
                 IsRefreshing = false;
-                var p = (Page)Shell.Current;
-                p.DisplayAlert("提示", "未登录，请检查您的网络!", "确定");
+                Shell.Current.DisplayAlert("提示", "未登录，请检查您的网络!", "确定");
                 return;
             }
             await User.Shared().VipInfoAsync();
@@ -247,8 +246,7 @@ namespace ImageConvert.ViewModels
         {
             if(User.Shared().appCfg == null)
             {
-                var p = (Page)Shell.Current;
-                p.DisplayAlert("提示", "未登录，请检查您的网络!", "确定");
+                Shell.Current.DisplayAlert("提示", "未登录，请检查您的网络!", "确定");
                 return;
             }
             if (keyValue.KeyStr == "会员到期时间")
